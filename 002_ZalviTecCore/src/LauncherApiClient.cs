@@ -193,7 +193,7 @@ public sealed class LauncherApiClient
             System.Net.HttpStatusCode.TooManyRequests => LauncherApiFailure.RateLimited,
             System.Net.HttpStatusCode.Conflict when code == "account_already_playing" => LauncherApiFailure.AccountPlaying,
             System.Net.HttpStatusCode.Forbidden => code == "login_not_allowed"
-                ? LauncherApiFailure.LoginNotAllowed : LauncherApiFailure.AccessDenied,
+                ? LauncherApiFailure.LoginNotAllowed : LauncherApiFailure.AccessBlocked,
             System.Net.HttpStatusCode.InternalServerError or System.Net.HttpStatusCode.BadGateway
                 or System.Net.HttpStatusCode.ServiceUnavailable or System.Net.HttpStatusCode.GatewayTimeout
                 => LauncherApiFailure.ServiceUnavailable,
@@ -248,4 +248,15 @@ public sealed class LauncherApiException : HttpRequestException
     public string ServerCode { get; }
     public int? RetryAfterSeconds { get; }
     public bool HasStructuredError { get; }
+
+    public LauncherApiException(LauncherApiFailure failure, System.Net.HttpStatusCode? statusCode, string phase,
+        string serverCode, int? retryAfterSeconds, bool structuredError)
+        : base($"{phase} failed: {failure} ({(int?)statusCode}, {serverCode})", null, statusCode)
+    {
+        Failure = failure;
+        Phase = phase;
+        ServerCode = serverCode;
+        RetryAfterSeconds = retryAfterSeconds;
+        HasStructuredError = structuredError;
+    }
 }

@@ -1,0 +1,85 @@
+using System.Text.Json;
+using static System.Text.Json.JsonSerializer;
+
+namespace ZalviTec.Core;
+
+/// <summary>
+/// Persists the launcher language as language.json; a missing or unknown code loads as English.
+/// </summary>
+public static class LauncherLanguageStore
+{
+    public static IReadOnlyList<LauncherLanguageOption> Options { get; } =
+    [
+        new("en", "English"), new("de", "Deutsch"), new("fr", "Français"), new("it", "Italiano"),
+        new("pl", "Polski"), new("pt", "Português"), new("ru", "Русский"), new("es", "Español"),
+        new("tr", "Türkçe"), new("nl", "Nederlands"), new("br", "Português (Brasil)"),
+    ];
+
+    public static string PreferencesDirectory { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalviTec");
+
+    public static async Task<string> LoadAsync(string directory, CancellationToken cancellationToken)
+    {
+        string path = Path.Combine(directory, "language.json");
+        if (!File.Exists(path)) return "en";
+        try {
+            await using FileStream input = File.OpenRead(path);
+            Preference? preference = await DeserializeAsync<Preference>(
+                input, cancellationToken: cancellationToken);
+            return preference is { Schema: 1 } && Options.Any(option => option.Code == preference.Language)
+                ? preference.Language : "en";
+        } catch (JsonException) {
+            return "en";
+        }
+    }
+
+    public static async Task SaveAsync(string directory, string code, CancellationToken cancellationToken)
+    {
+        if (Options.All(option => option.Code != code))
+            throw new ArgumentOutOfRangeException(nameof(code));
+        Directory.CreateDirectory(directory);
+        string temporary = Path.Combine(directory, "language-" + Guid.NewGuid().ToString("N") + ".tmp");
+        try {
+            // Written aside and moved in one step, like channel.json.
+            await using (FileStream output = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                await SerializeAsync(output, new Preference(1, code), cancellationToken: cancellationToken);
+            cancellationToken.ThrowIfCancellationRequested();
+            File.Move(temporary, Path.Combine(directory, "language.json"), true);
+        } finally {
+            if (File.Exists(temporary)) File.Delete(temporary);
+        }
+    }
+
+    sealed record Preference(int Schema, string Language);
+}
+
+/// <summary>
+/// Persists the chosen game (Gunmen or BlazeMen) as project.json.
+/// </summary>
+public static class LauncherProjectStore
+{
+    public static bool LoadBlazeSelection(string directory)
+    {
+        string path = Path.Combine(directory, "project.json");
+        if (!File.Exists(path)) return false;
+        try {
+            return Deserialize<Preference>(File.ReadAllText(path)) is { Schema: 1, Project: "blazemen" };
+        } catch (JsonException) {
+            return false;
+        }
+    }
+
+    public static void SaveSelection(string directory, bool blaze)
+    {
+        Directory.CreateDirectory(directory);
+        string temporary = Path.Combine(directory, "project-" + Guid.NewGuid().ToString("N") + ".tmp");
+        try {
+            File.WriteAllText(temporary, Serialize(new Preference(1, blaze ? "blazemen" : "gunmen")));
+            File.Move(temporary, Path.Combine(directory, "project.json"), true);
+        } finally {
+            if (File.Exists(temporary)) File.Delete(temporary);
+        }
+    }
+
+    sealed record Preference(int Schema, string Project);
+}
