@@ -5,7 +5,7 @@
 //   GET  /api/releases/{channel}/manifest-linux64.json      the game manifest of the version on offer
 //   GET  /api/releases/{channel}/linux64/{path}             game files and deltas/{old}/{path}.vcdiff
 //   GET  /api/releases/{channel}/manifest-launcher-linux64.json   404 unless a launcher is offered
-//   GET  /api/releases/{channel}/{version}/{archive}        the offered launcher's archives
+//   GET  /api/releases/[{channel}/]{version}/{archive}      the offered launcher's archives
 //   GET  /api/releases/{channel}/launcher-catalog.json      the signed launcher catalogue
 //   GET|POST /control?version=1|2&down=&brokenDelta=&launcher=&tamperLauncher=&rate=&rateLimit=
 // Start options (all optional): --port 4100 --channel latest --data DIR --game-version 1|2
@@ -121,7 +121,12 @@ releasesGroup.MapGet("/manifest-launcher-linux64.json", (HttpContext context) =>
 releasesGroup.MapGet("/launcher-catalog.json", () =>
     launcher is not null && state.OfferLauncher ? Results.Bytes(launcher.Catalogue, "application/json") : Results.NotFound());
 
-releasesGroup.MapGet("/{version}/{archive}", async (HttpContext context, string version, string archive) =>
+// The custom profile takes the archive from the channel folder, the signed catalogue from the
+// releases base.
+releasesGroup.MapGet("/{version}/{archive}", SendLauncherAsync);
+app.MapGet("/api/releases/{version}/{archive}", SendLauncherAsync);
+
+async Task SendLauncherAsync(HttpContext context, string version, string archive)
 {
     if (launcher?.ArchivePath(version + "/" + archive) is not { } local || !state.OfferLauncher)
     {
@@ -130,7 +135,7 @@ releasesGroup.MapGet("/{version}/{archive}", async (HttpContext context, string 
     }
     // A tampered archive keeps its size with one byte flipped in its middle.
     await SendFileAsync(context, local, state.TamperLauncher ? new FileInfo(local).Length / 2 : null);
-});
+}
 
 app.MapMethods("/control", ["GET", "POST"], (HttpContext context) =>
 {
