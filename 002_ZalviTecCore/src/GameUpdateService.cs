@@ -176,7 +176,7 @@ public sealed partial class GameUpdateService
 
     private sealed record PendingFile(ManifestFile File, string LocalPath, GameFileDelta? Delta);
 
-    private sealed class DownloadProgress : IProgress<long>
+    internal sealed class DownloadProgress : IProgress<long>
     {
         private readonly Action<long> _report;
 
