@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -14,14 +13,16 @@ public class LauncherUpdateServiceTests : IDisposable
     readonly TempFolder _temp = new();
     readonly Dictionary<string, byte[]> _server = [];
     readonly RSA _key = RSA.Create();
+    readonly string _publicKey;
     readonly byte[] _archive = Zip(Executable, "lib/ZalviTec.Core.dll");
 
     public LauncherUpdateServiceTests()
     {
-        // The project's private half, found from the test assembly by walking up to the solution.
+        // The project's key pair, found from the test assembly by walking up to the solution.
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(folder.FullName, "ZalviTec.slnx"))) folder = folder.Parent!;
         _key.ImportFromPem(File.ReadAllText(Path.Combine(folder.FullName, "stubs", "keys", "manifest-private.pem")));
+        _publicKey = File.ReadAllText(Path.Combine(folder.FullName, "001_WelleRa", "src", "WelleRa", "Keys", "manifest-public.pem"));
         _temp.Write(LauncherEntryPoint.FileName, [1]);
         _temp.Write(LauncherUpdateService.CurrentFileName, JsonSerializer.SerializeToUtf8Bytes(
             new CurrentLauncher { Version = "1.1.3", Executable = "versions/1.1.3/" + Executable }, LauncherSettingsStore.SerializerOptions));
@@ -135,9 +136,8 @@ public class LauncherUpdateServiceTests : IDisposable
         _server["/api/releases/latest/" + LauncherUpdateService.CatalogFileName] = Catalogue(tampered);
         _server[$"/api/releases/{Version}/launcher-{Version}-linux64.zip"] = _archive;
         var service = Service(out var handler);
-        var publicKey = _key.ExportSubjectPublicKeyInfoPem();
 
-        var update = service.TrySignedUpdateAsync(session.ActiveSettings, session.InstallationSettings, publicKey, _temp.Path, null, default);
+        var update = service.TrySignedUpdateAsync(session.ActiveSettings, session.InstallationSettings, _publicKey, _temp.Path, null, default);
         if (tampered)
         {
             Assert.Contains("signature", (await Assert.ThrowsAsync<InvalidDataException>(() => update)).Message);
@@ -147,7 +147,7 @@ public class LauncherUpdateServiceTests : IDisposable
         Assert.True(await update);
         AssertStaged();
         Assert.Equal(2, handler.Paths.Count);
-        Assert.Throws<InvalidDataException>(() => SignedLauncherCatalog.Verify(Catalogue(false), publicKey, "mac64"));
+        Assert.Throws<InvalidDataException>(() => SignedLauncherCatalog.Verify(Catalogue(false), _publicKey, "mac64"));
     }
 
     [Fact]
