@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            using (_discord.Play(blaze is null ? DiscordGame.SharedCore : DiscordGame.BlazeMen))
+            using (_discord.Play(blaze is null ? DiscordGame.Gunmen : DiscordGame.BlazeMen))
                 await process.WaitForExitAsync();
             // The session ends before the exit code is reported, whether the game exited cleanly
             // or not.
@@ -150,6 +150,17 @@ public sealed partial class MainWindow : Window
         var operation = action(cancel.Token);
         _operation = operation;
         try { await operation; }
+        catch (LauncherApiException ex) when (ex.Failure == LauncherApiFailure.RateLimited)
+        {
+            // The countdown that RefreshRetry shows each second, until RetryAfterSeconds pass.
+            _retrySeconds = ex.RetryAfterSeconds.GetValueOrDefault();
+            _retryClock = Stopwatch.StartNew();
+            _retryTimer.Start();
+            Error(nameof(LauncherApiFailure.RateLimited), _retrySeconds);
+        }
+        catch (LauncherApiException ex) { Error(ex.Failure.ToString()); }
+        catch (OperationCanceledException) { SetStatus("Cancelled"); }
+        catch (Exception ex) { Error("Message", ex.Message); }
         finally { _operation = null; _cancellation = null; SetBusy(false); }
     }
 
@@ -227,11 +238,11 @@ public sealed partial class MainWindow : Window
             var value when value == PhysicalKey.B => KonamiKey.B,
             var value when value == PhysicalKey.A => KonamiKey.A,
             var value when value == PhysicalKey.Enter => KonamiKey.Enter,
-            _ => KonamiKey.None
+            _ => KonamiKey.Other
         };
         // Falls back to the logical key when the physical key is not mapped, for example on
         // layouts or backends that leave PhysicalKey unset.
-        key = key is not KonamiKey.None ? key : e.Key switch
+        key = key is not KonamiKey.Other ? key : e.Key switch
         {
             Key.Up => KonamiKey.Up,
             Key.Down => KonamiKey.Down,
@@ -240,13 +251,13 @@ public sealed partial class MainWindow : Window
             Key.B => KonamiKey.B,
             Key.A => KonamiKey.A,
             Key.Return => KonamiKey.Enter,
-            _ => KonamiKey.None
+            _ => KonamiKey.Other
         };
         var result = _konami.Push(key, Stopwatch.GetElapsedTime(0), repeated, e.KeyModifiers != KeyModifiers.None);
         if (result.Consume) e.Handled = true;
         if (!result.Completed) return;
-        // Each completed sequence toggles between the Core and Reserve channels.
-        var target = EffectiveReserve ? LauncherChannel.Core : LauncherChannel.Reserve;
+        // Each completed sequence toggles between the Primary and Reserve channels.
+        var target = EffectiveReserve ? LauncherChannel.Primary : LauncherChannel.Reserve;
         var changed = false;
         _switching = true;
         try
@@ -254,7 +265,8 @@ public sealed partial class MainWindow : Window
             _cancellation?.Cancel();
             // Waits for the cancelled operation to unwind before the channel changes, so no
             // sign-in or install keeps running against the old channel's sessions.
-            if (_operation is not null) await _operation;
+            // RunOperation reports how it ended, so only its end is awaited here.
+            if (_operation is not null) await Task.WhenAny(_operation);
             if (!Preview)
             {
                 // The channel is saved before the connection switches, so a failed save leaves the

@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
     private string? _account, _token;
     private string _root = "", _status = "EnterCredentials";
     private object?[] _statusArgs = [];
-    private LauncherChannel _channel = LauncherChannel.Stable;
+    private LauncherChannel _channel = LauncherChannel.Primary;
     /// <summary>
     /// _blazeSelected decides which readiness flag applies. BlazeMen tracks _blazeReady, while
     /// Gunmen counts as ready once _ready holds a manifest.
@@ -127,6 +127,74 @@ public sealed partial class MainWindow : Window
             _http.Dispose();
         };
         _retryTimer.Tick += (_, _) => RefreshRetry();
+    }
+
+#nullable disable
+    internal Grid MockupRoot, LauncherSurface, ProjectSelector, InstallationSettingsOverlay;
+    internal Button SettingsButton, RepairButton, SignOutButton, PrimaryButton, CancelButton, SettingsCloseButton;
+    internal RadioButton GunmenProject, BlazeMenProject;
+    internal BitmapLabel AccessHeading, UsernameLabel, PasswordLabel, LanguageLabel;
+    internal Border ContourBadge;
+    internal TextBlock ContourText, StatusText, TransferText, VersionText, EndpointText, GunmenInstallPath, BlazeMenInstallPath;
+    internal TextBox UsernameBox, PasswordBox;
+    internal ComboBox LanguagePicker;
+    internal CheckBox RememberBox;
+    internal ProgressBar UpdateProgress;
+#nullable restore
+
+    /// <summary>
+    /// Builds the window in code and then picks the named controls out of the scope that
+    /// PopulateLayout attaches.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        PopulateLayout(new LayoutServices(this), this);
+        var scope = NameScope.GetNameScope(this)!;
+        T Find<T>(string name) where T : class => scope.Find<T>(name)!;
+        MockupRoot = Find<Grid>(nameof(MockupRoot));
+        LauncherSurface = Find<Grid>(nameof(LauncherSurface));
+        ProjectSelector = Find<Grid>(nameof(ProjectSelector));
+        InstallationSettingsOverlay = Find<Grid>(nameof(InstallationSettingsOverlay));
+        SettingsButton = Find<Button>(nameof(SettingsButton));
+        RepairButton = Find<Button>(nameof(RepairButton));
+        SignOutButton = Find<Button>(nameof(SignOutButton));
+        PrimaryButton = Find<Button>(nameof(PrimaryButton));
+        CancelButton = Find<Button>(nameof(CancelButton));
+        SettingsCloseButton = Find<Button>(nameof(SettingsCloseButton));
+        GunmenProject = Find<RadioButton>(nameof(GunmenProject));
+        BlazeMenProject = Find<RadioButton>(nameof(BlazeMenProject));
+        AccessHeading = Find<BitmapLabel>(nameof(AccessHeading));
+        UsernameLabel = Find<BitmapLabel>(nameof(UsernameLabel));
+        PasswordLabel = Find<BitmapLabel>(nameof(PasswordLabel));
+        LanguageLabel = Find<BitmapLabel>(nameof(LanguageLabel));
+        ContourBadge = Find<Border>(nameof(ContourBadge));
+        ContourText = Find<TextBlock>(nameof(ContourText));
+        StatusText = Find<TextBlock>(nameof(StatusText));
+        TransferText = Find<TextBlock>(nameof(TransferText));
+        VersionText = Find<TextBlock>(nameof(VersionText));
+        EndpointText = Find<TextBlock>(nameof(EndpointText));
+        GunmenInstallPath = Find<TextBlock>(nameof(GunmenInstallPath));
+        BlazeMenInstallPath = Find<TextBlock>(nameof(BlazeMenInstallPath));
+        UsernameBox = Find<TextBox>(nameof(UsernameBox));
+        PasswordBox = Find<TextBox>(nameof(PasswordBox));
+        LanguagePicker = Find<ComboBox>(nameof(LanguagePicker));
+        RememberBox = Find<CheckBox>(nameof(RememberBox));
+        UpdateProgress = Find<ProgressBar>(nameof(UpdateProgress));
+    }
+
+    /// <summary>
+    /// What the deferred template factory asks of its caller: the root object and the parents whose
+    /// resources the templates see (the window, then the application). It offers no name scope, so
+    /// each template gets a scope of its own.
+    /// </summary>
+    private sealed class LayoutServices(MainWindow window) : IServiceProvider,
+        Avalonia.Markup.Xaml.IRootObjectProvider,
+        Avalonia.Markup.Xaml.XamlIl.Runtime.IAvaloniaXamlIlParentStackProvider
+    {
+        public object RootObject => window;
+        public object IntermediateRootObject => window;
+        public IEnumerable<object> Parents => Application.Current is { } application ? [window, application] : [window];
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 
     private async Task RestoreRememberedLoginAsync(bool rememberedAccountLoaded)
@@ -294,7 +362,7 @@ public sealed partial class MainWindow : Window
             _connection = new LauncherConnectionSession(_settings);
             _channelStore = new(StateDirectory, [Path.Combine(LauncherLanguageStore.PreferencesDirectory, "online")]);
             // The stored channel is only loaded and applied when the connection allows choosing a
-            // channel. Otherwise Stable is kept.
+            // channel. Otherwise Primary is kept.
             if (_connection.CanSelectChannel)
             {
                 _channel = await _channelStore.LoadAsync(CancellationToken.None);

@@ -2,8 +2,11 @@ using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Templates;
@@ -13,6 +16,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ZalviTec.AvaloniaMockup;
 
@@ -885,5 +889,132 @@ public sealed partial class MainWindow : Window
         // finished, so every Named call has to happen above this point.
         NameScope.SetNameScope(window, nameScope);
         nameScope.Complete();
+    }
+    /// <summary>
+    /// The builders the deferred template factory calls each time a template is applied. Every
+    /// name they register goes into the name scope the factory hands them, which becomes the
+    /// template's own scope.
+    /// </summary>
+    private static class XamlClosure_1
+    {
+        private static readonly IBrush Cream = new ImmutableSolidColorBrush(4294965470u);
+
+        private static INameScope Scope(IServiceProvider serviceProvider)
+            => (INameScope)serviceProvider.GetService(typeof(INameScope))!;
+
+        private static T Named<T>(IServiceProvider serviceProvider, T element, string name) where T : StyledElement
+        {
+            element.Name = name;
+            Scope(serviceProvider).Register(name, element);
+            return element;
+        }
+
+        private static ContentPresenter Presenter()
+        {
+            var presenter = new ContentPresenter
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+            return presenter;
+        }
+
+        /// <summary>
+        /// Moves the names a code-built template registered in its own scope into the factory's.
+        /// </summary>
+        private static Control Adopt(TemplateResult<Control>? template, IServiceProvider serviceProvider, params string[] names)
+        {
+            foreach (var name in names)
+                Scope(serviceProvider).Register(name, template!.NameScope.Find(name)!);
+            return template!.Result;
+        }
+
+        // Window buttons: the rounded face takes the button's background.
+        public static object Build_1(IServiceProvider serviceProvider)
+        {
+            var face = new Border { CornerRadius = new CornerRadius(4d), Child = Presenter() };
+            face.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
+            return face;
+        }
+
+        // Project radio buttons: the checked styles recolour ProjectFace, so its own values keep
+        // template priority.
+        public static object Build_2(IServiceProvider serviceProvider)
+        {
+            var face = Named(serviceProvider, new Border
+            {
+                BorderThickness = new Thickness(2d),
+                CornerRadius = new CornerRadius(6d),
+                Child = Presenter()
+            }, "ProjectFace");
+            face.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(16777215u), BindingPriority.Template);
+            face.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
+            return face;
+        }
+
+        // The launch button: a large caption on the button's background.
+        public static object Build_3(IServiceProvider serviceProvider)
+        {
+            var caption = Presenter();
+            caption.FontSize = 22d;
+            caption.FontWeight = FontWeight.Bold;
+            caption.Foreground = Cream;
+            var face = new Border
+            {
+                CornerRadius = new CornerRadius(6d),
+                BorderBrush = new ImmutableSolidColorBrush(4286194451u),
+                BorderThickness = new Thickness(1d),
+                Child = caption
+            };
+            face.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
+            return face;
+        }
+
+        // The remember check box: CheckFace holds the CheckMark, which only the checked style
+        // shows.
+        public static object Build_4(IServiceProvider serviceProvider)
+        {
+            var mark = Named(serviceProvider, new Path
+            {
+                Data = Geometry.Parse("M 3 9 L 7 13 L 15 4"),
+                Stroke = Cream,
+                StrokeThickness = 2.2
+            }, "CheckMark");
+            mark.SetValue(Visual.IsVisibleProperty, false, BindingPriority.Template);
+            var face = Named(serviceProvider, new Border
+            {
+                Width = 20d,
+                Height = 20d,
+                Background = new ImmutableSolidColorBrush(4280564529u),
+                BorderThickness = new Thickness(1d),
+                CornerRadius = new CornerRadius(3d),
+                VerticalAlignment = VerticalAlignment.Center,
+                Child = mark
+            }, "CheckFace");
+            face.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(4286481758u), BindingPriority.Template);
+            var caption = Presenter();
+            caption.HorizontalAlignment = HorizontalAlignment.Left;
+            caption.Margin = new Thickness(8d, 0d, 0d, 0d);
+            caption.FontSize = 14d;
+            Grid.SetColumn(caption, 1);
+            // A transparent background lets a click anywhere on the row toggle the box.
+            return new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+                Background = new ImmutableSolidColorBrush(16777215u),
+                Children = { face, caption }
+            };
+        }
+
+        public static object Build_5(IServiceProvider serviceProvider)
+            => Adopt(ComboBoxTemplate.Build(null!), serviceProvider,
+                "PART_ContentPresenter", "PART_ItemsPresenter", "PART_Popup");
+
+        public static object Build_6(IServiceProvider serviceProvider)
+            => Adopt(RowTemplate.Build(null!), serviceProvider, "Row");
+
+        public static object Build_7(IServiceProvider serviceProvider)
+            => NameLabelTemplate.Build(null)!;
     }
 }

@@ -28,8 +28,8 @@ public sealed partial class MainWindow
         scope.Register("PART_ContentPresenter", contentPresenter);
         // Shows the selected item through the same item template the list uses, so the closed box
         // matches the rows.
-        contentPresenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ComboBox.SelectionBoxItemProperty));
-        contentPresenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ItemsControl.ItemTemplateProperty));
+        contentPresenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ComboBox.SelectionBoxItemProperty), BindingPriority.Template);
+        contentPresenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ItemsControl.ItemTemplateProperty), BindingPriority.Template);
 
         var arrow = new Avalonia.Controls.Shapes.Path
         {
@@ -58,7 +58,7 @@ public sealed partial class MainWindow
 
         var itemsPresenter = new ItemsPresenter { Name = "PART_ItemsPresenter" };
         scope.Register("PART_ItemsPresenter", itemsPresenter);
-        itemsPresenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
+        itemsPresenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty), BindingPriority.Template);
 
         var popup = new Popup
         {
@@ -81,7 +81,7 @@ public sealed partial class MainWindow
         scope.Register("PART_Popup", popup);
         // Opening and closing follow IsDropDownOpen both ways, so clicks outside close the list
         // through the combo box state.
-        popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty));
+        popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty), BindingPriority.Template);
         // Keeps the dropdown at least as wide as the combo box it belongs to.
         popup.Bind(Layoutable.MinWidthProperty, new Binding("Bounds.Width")
         {
@@ -101,8 +101,8 @@ public sealed partial class MainWindow
     private static readonly IControlTemplate RowTemplate = new FuncControlTemplate((_, scope) =>
     {
         var contentPresenter = new ContentPresenter();
-        contentPresenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-        contentPresenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+        contentPresenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+        contentPresenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty), BindingPriority.Template);
 
         var row = new Border
         {
@@ -112,7 +112,7 @@ public sealed partial class MainWindow
         };
         scope.Register("Row", row);
         // Padding set on the templated control lands on the inner border.
-        row.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+        row.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
         return row;
     });
 
