@@ -399,7 +399,7 @@ public sealed partial class MainWindow : Window
             if (updateChecked && !restarting)
                 await RestoreRememberedLoginAsync(rememberedAccountLoaded);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or JsonException or InvalidDataException)
         {
             Error("SettingsError", ex.Message);
             SetBusy(false);
