@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         try { await api.Send<JsonElement>(HttpMethod.Delete, "/api/play", null, deadline.Token); }
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or OperationCanceledException) { }
     }
-    async Task RunOperation(Func<CancellationToken, Task> action)
+    internal async Task RunOperation(Func<CancellationToken, Task> action)
     {
         using var cancel = new CancellationTokenSource();
         _cancellation = cancel;
