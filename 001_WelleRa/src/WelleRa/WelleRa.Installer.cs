@@ -157,7 +157,7 @@ sealed class Installer(Api api)
         }
         // Native, resource and renderer steps run in this order after every archive file has been
         // verified.
-        await NativeInstall.Apply(root, manifest, progress, ct, activate: true);
+        await NativeInstall.Apply(root, manifest, progress, ct, repair: true);
         await ApplyResources(root, manifest, progress, ct);
         await RendererCompatibility.ApplyAsync(root, manifest, ct);
         ct.ThrowIfCancellationRequested();
