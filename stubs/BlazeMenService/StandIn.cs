@@ -15,7 +15,7 @@ sealed record Spec(string Path, long Bytes, string Sha256);
 
 sealed class StandIn
 {
-    internal const string Product = "wellera-1126", LegacyName = "BFHeroes_datapatch_meshport3660_native_soldier_gate_20260716.exe";
+    const string Product = "wellera-1126", LegacyName = "BFHeroes_datapatch_meshport3660_native_soldier_gate_20260716.exe";
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     // The launcher's own rewrite (internal to its library) gives each target's expected result.
     static readonly MethodInfo Rewrite = Type.GetType("WelleRa.ResourceArchivePatch, WelleRa", true)!
