@@ -39,6 +39,8 @@ sealed class BlazeService : HttpMessageHandler
     static string Walk(string folder) => File.Exists(Path.Combine(folder, "ZalviTec.slnx")) ? folder : Walk(Path.GetDirectoryName(folder.TrimEnd('/'))!);
     internal static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
     internal static string Digest(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
+    internal static string FileDigest(string file) => Digest(File.ReadAllBytes(file));
+    internal static Dictionary<string, byte[]> Entries(params (string Name, string Text)[] entries) => entries.ToDictionary(x => x.Name, x => Text(x.Text));
     internal static ArchiveInfo Describe(string path, byte[] data) => new(path, data.LongLength, Digest(data));
     internal static byte[] Zip(params (string Name, string Text)[] files) => Zip(files.ToDictionary(x => x.Name, x => Text(x.Text)));
 
@@ -155,13 +157,7 @@ sealed class BlazeService : HttpMessageHandler
 
 public class WelleRaInstallTests
 {
-    const string Common = "mods/bfheroes/Common_client.zip", Level = "mods/bfheroes/Levels/made/server.zip", Weapons = "mods/bfheroes/Objects/Weapons_server.zip",
-        Items = "mods/bfheroes/Objects/Items_server.zip", ItemsClient = "mods/bfheroes/Objects/Items_client.zip";
-    const string Template = "GeometryTemplate.create SoldierTextureItem bri_m_body_made\ngeometryTemplate.itemType CIT_Body\n" +
-        "geometryTemplate.fileName Objects/Items/British/bri_m_body_made/bri_m_body_made.tga\ngeometryTemplate.setCoordinate 0/0\nObjectTemplate.create KitPart bri_m_body_made\n";
-
-    static Dictionary<string, byte[]> Entries(params (string Name, string Text)[] entries) => entries.ToDictionary(x => x.Name, x => BlazeService.Text(x.Text));
-    static string Digest(string file) => BlazeService.Digest(File.ReadAllBytes(file));
+    const string Common = "mods/bfheroes/Common_client.zip", Level = "mods/bfheroes/Levels/made/server.zip";
 
     /// <summary>
     /// The stand-in's data: a first-stage and a game-content target, and the community targets
@@ -177,7 +173,7 @@ public class WelleRaInstallTests
             service.Client[(string)target!["path"]!] = ((string)target["path"]!).EndsWith(".zip") ? BlazeService.Zip(("stock.txt", "stock\n")) : BlazeService.Text("key,text\n");
         var targets = community.Select(x => service.Target((string)x!["path"]!, x["entries"]!.AsObject().ToDictionary(e => e.Key, e => BlazeService.Text((string)e.Value!)),
             x["remove"]?.AsArray().Select(r => (string)r!).ToArray())).ToArray();
-        object level = service.Target(Level, Entries(("Init.con", "rem new level\n"))), common = service.Target(Common, Entries(("Common/made.con", "rem new\n")), ["Common/obsolete.con"]);
+        object level = service.Target(Level, BlazeService.Entries(("Init.con", "rem new level\n"))), common = service.Target(Common, BlazeService.Entries(("Common/made.con", "rem new\n")), ["Common/obsolete.con"]);
         service.Resources("/api/resources/manifest", "resources", [common], new()
         {
             ["game_content_manifest"] = service.Resources("/api/resources/game-content.json", "game-content", [level]),
@@ -202,9 +198,9 @@ public class WelleRaInstallTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => installer.Install(root, progress, default));
         Assert.Equal("The signed BlazeMen renderer baseline is unsupported.", error.Message);
         Assert.Contains("GET " + BlazeService.ClientZip + " bytes=100-", service.Log);
-        foreach (var file in NativeInstall.Load().Files) Assert.Equal(file.Sha256, Digest(Path.Combine(root, file.Path)), ignoreCase: true);
+        foreach (var file in NativeInstall.Load().Files) Assert.Equal(file.Sha256, BlazeService.FileDigest(Path.Combine(root, file.Path)), ignoreCase: true);
         Assert.False(File.Exists(Path.Combine(root, NativeInstall.LegacyGameName)));
-        foreach (var (path, sha) in results) Assert.Equal(sha, Digest(Path.Combine(root, path)));
+        foreach (var (path, sha) in results) Assert.Equal(sha, BlazeService.FileDigest(Path.Combine(root, path)));
         Assert.False(File.Exists(Path.Combine(root, ResourceUpdates.Journal)));
         using var marker = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, Installer.Marker)));
         Assert.False(marker.RootElement.GetProperty("archiveCompleted").GetBoolean());

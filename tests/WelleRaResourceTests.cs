@@ -1,6 +1,7 @@
 using System.Text.Json;
 using WelleRa;
 using Xunit;
+using static ZalviTec.Tests.BlazeService;
 
 namespace ZalviTec.Tests;
 
@@ -11,8 +12,6 @@ public class WelleRaResourceTests
     const string Template = "GeometryTemplate.create SoldierTextureItem bri_m_body_made\ngeometryTemplate.itemType CIT_Body\n" +
         "geometryTemplate.fileName Objects/Items/British/bri_m_body_made/bri_m_body_made.tga\ngeometryTemplate.setCoordinate 0/0\nObjectTemplate.create KitPart bri_m_body_made\n";
 
-    static Dictionary<string, byte[]> Entries(params (string Name, string Text)[] entries) => entries.ToDictionary(x => x.Name, x => BlazeService.Text(x.Text));
-    static string Digest(string file) => BlazeService.Digest(File.ReadAllBytes(file));
     static string Sha(object target) => (string)JsonSerializer.SerializeToNode(target, Api.Json)!["sha256"]!;
 
     static BlazeService Service()
@@ -36,7 +35,7 @@ public class WelleRaResourceTests
         var updated = await new Installer(new Api(service)).ApplyResources(root, service.PublishClient(), null, default);
         foreach (var (path, target) in new[] { (Weapons, weapons), (Items, items), (ItemsClient, textures) })
         {
-            Assert.Equal(Sha(target), Digest(Path.Combine(root, path)));
+            Assert.Equal(Sha(target), FileDigest(Path.Combine(root, path)));
             Assert.Equal(Sha(target), updated.Files.Single(f => f.Path == path).Sha256);
         }
     }
@@ -66,10 +65,10 @@ public class WelleRaResourceTests
         var archive = service.Resources("/api/resources/stage.json", stage == "template" ? "cosmetics" : stage, targets);
         var root = service.Root();
         File.WriteAllBytes(Path.Combine(root, Level), BlazeService.Zip(("Init.con", "rem changed by hand\n")));
-        var before = Directory.GetFiles(root, "*", SearchOption.AllDirectories).ToDictionary(x => x, Digest);
+        var before = Directory.GetFiles(root, "*", SearchOption.AllDirectories).ToDictionary(x => x, FileDigest);
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => updater.Apply(root, service.PublishClient(), null, default, archive));
         Assert.Equal(message, error.Message);
-        Assert.Equal(before, Directory.GetFiles(root, "*", SearchOption.AllDirectories).ToDictionary(x => x, Digest));
+        Assert.Equal(before, Directory.GetFiles(root, "*", SearchOption.AllDirectories).ToDictionary(x => x, FileDigest));
     }
 
     [Theory]
@@ -98,8 +97,8 @@ public class WelleRaResourceTests
         File.WriteAllBytes(Path.Combine(root, ResourceUpdates.Journal), JsonSerializer.SerializeToUtf8Bytes(new ResourceJournal(envelope, plans), Api.Json));
 
         await new ResourceUpdates(api).Recover(root, default);
-        Assert.Equal(staged ? Sha(common) : plans[0].OldHash, Digest(file[0]));
-        Assert.Equal(staged ? Sha(level) : plans[1].OldHash, Digest(file[1]));
+        Assert.Equal(staged ? Sha(common) : plans[0].OldHash, FileDigest(file[0]));
+        Assert.Equal(staged ? Sha(level) : plans[1].OldHash, FileDigest(file[1]));
         Assert.False(File.Exists(Path.Combine(root, ResourceUpdates.Journal)));
         Assert.Empty(Directory.GetFiles(root, "*.blaze-resource-*", SearchOption.AllDirectories));
     }

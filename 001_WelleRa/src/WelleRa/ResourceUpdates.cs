@@ -56,9 +56,9 @@ sealed class ResourceUpdates(Api api, bool allowWeaponMods = false, bool allowGa
         return manifest;
     }
 
-    static void Check(ArchiveInfo info, long limit)
+    static void Check(ArchiveInfo? info, long limit)
     {
-        if (info.Path is null || !info.Path.StartsWith("/api/resources/", StringComparison.Ordinal) || info.Bytes < 1 || info.Bytes > limit || !NativeInstall.Valid(info.Sha256))
+        if (info?.Path is null || !info.Path.StartsWith("/api/resources/", StringComparison.Ordinal) || info.Bytes < 1 || info.Bytes > limit || !NativeInstall.Valid(info.Sha256))
             throw new InvalidOperationException("Invalid signed resource archive.");
     }
 
