@@ -16,7 +16,7 @@ public static class LauncherLanguageStore
     ];
 
     public static string PreferencesDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalviTec");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "ZalviTec");
 
     public static async Task<string> LoadAsync(string directory, CancellationToken cancellationToken)
     {
