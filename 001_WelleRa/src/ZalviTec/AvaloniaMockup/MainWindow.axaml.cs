@@ -452,8 +452,12 @@ public sealed partial class MainWindow : Window
             Close();
             return;
         }
+        // Progress reports are posted to the window's thread and can arrive after the update
+        // returned; those are dropped so they do not overwrite the final status.
+        var updated = false;
         var update = await new GameUpdateService(api).UpdateAsync(_connection.ActiveSettings, _token,
-            new Progress<UpdateProgress>(progress => { if (!ct.IsCancellationRequested) ShowProgress(progress); }), ct);
+            new Progress<UpdateProgress>(progress => { if (!ct.IsCancellationRequested && !updated) ShowProgress(progress); }), ct);
+        updated = true;
         _ready = update.Manifest;
         UpdateProgress.Value = 100; SetStatus("VersionReady", update.Manifest.Version, update.DownloadedFileCount);
     }
