@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using Avalonia.Headless;
 using ZalviTec.App.Localization;
@@ -9,6 +10,7 @@ using Xunit;
 
 namespace ZalviTec.Tests;
 
+[Collection(nameof(MainWindow))]
 public sealed class LauncherWindowTests
 {
     [Fact]
@@ -71,6 +73,8 @@ public sealed class LauncherWindowTests
         await session.Dispatch(async () =>
         {
             var window = new MainWindow();
+            // As the program's start leaves it, else the Login button stays disabled.
+            typeof(MainWindow).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
             var texts = new LauncherLocalization();
             async Task<string?> Fail(Exception error)
             {
@@ -91,6 +95,8 @@ public sealed class LauncherWindowTests
             await Task.Delay(TimeSpan.FromSeconds(2.5));
             Assert.Equal(texts.Text("EnterCredentials"), window.StatusText.Text);
             Assert.True(window.PrimaryButton.IsEnabled);
+            // A value makes Dispatch await the whole test; a bare Task would return at its first await.
+            return true;
         }, CancellationToken.None);
     }
 }
