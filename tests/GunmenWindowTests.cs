@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Interactivity;
 using ZalviTec.App.Localization;
 using ZalviTec.AvaloniaMockup;
@@ -156,18 +155,8 @@ public sealed class GunmenWindowTests : IDisposable
         await Until(() => !window.CancelButton.IsVisible);
     }
 
-    /// <summary>
-    /// Runs the test on the window's thread to its end: a Func&lt;Task&gt; would bind to
-    /// Dispatch&lt;Task&gt;, which returns at the test's first await.
-    /// </summary>
-    static async Task OnWindowThread(Func<Task> test)
-    {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(AvaloniaMockup.App));
-        await session.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
-    }
-
     [Fact]
-    public Task SignInInstallsTheGameAndACancelledUpdateLeavesItAsItWas() => OnWindowThread(async () =>
+    public Task SignInInstallsTheGameAndACancelledUpdateLeavesItAsItWas() => LauncherWindowTests.OnWindowThread(async () =>
     {
         var texts = new LauncherLocalization();
         Publish("1.0", ("GunmenProject", Game), ("GunmenProject_Data/level.bin", "level one"));
@@ -189,11 +178,12 @@ public sealed class GunmenWindowTests : IDisposable
         await ClickAndWait(window, window.CancelButton);
         Assert.Equal(texts.Text("Cancelled"), window.StatusText.Text);
         Assert.Equal("level one", File.ReadAllText(Installed("GunmenProject_Data/level.bin")));
-        Assert.Empty(Directory.EnumerateFiles(Installed(".launcher-staging"), "*", SearchOption.AllDirectories));
+        var staging = Installed(".launcher-staging");
+        Assert.False(Directory.Exists(staging) && Directory.EnumerateFiles(staging, "*", SearchOption.AllDirectories).Any());
     });
 
     [Fact]
-    public Task PlayStartsTheGameWithItsTokenAndArgumentsAndShowsItsExitCode() => OnWindowThread(async () =>
+    public Task PlayStartsTheGameWithItsTokenAndArgumentsAndShowsItsExitCode() => LauncherWindowTests.OnWindowThread(async () =>
     {
         var texts = new LauncherLocalization();
         texts.SetLanguage("de");
@@ -224,7 +214,7 @@ public sealed class GunmenWindowTests : IDisposable
     }
 
     [Fact]
-    public Task RememberedAccountIsKeptInTheSecretServiceUntilSignOutOrUnchecking() => OnWindowThread(async () =>
+    public Task RememberedAccountIsKeptInTheSecretServiceUntilSignOutOrUnchecking() => LauncherWindowTests.OnWindowThread(async () =>
     {
         // CI runs the suite on a D-Bus session with an unlocked gnome-keyring, so a missing one is a failure.
         Assert.True(Accounts().Available, "No Secret Service: run the tests as .ci/run does, inside dbus-run-session with gnome-keyring.");

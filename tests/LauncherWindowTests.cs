@@ -8,6 +8,8 @@ using ZalviTec.AvaloniaMockup;
 using ZalviTec.Core;
 using Xunit;
 
+[assembly: AvaloniaTestApplication(typeof(ZalviTec.AvaloniaMockup.App))]
+
 namespace ZalviTec.Tests;
 
 [Collection(nameof(MainWindow))]
@@ -69,8 +71,7 @@ public sealed class LauncherWindowTests
     [Fact]
     public async Task OperationFailuresAreShownAndARateLimitCountsDown()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(AvaloniaMockup.App));
-        await session.Dispatch(async () =>
+        await OnWindowThread(async () =>
         {
             var window = new MainWindow();
             // As the program's start leaves it, else the Login button stays disabled.
@@ -95,8 +96,14 @@ public sealed class LauncherWindowTests
             await Task.Delay(TimeSpan.FromSeconds(2.5));
             Assert.Equal(texts.Text("EnterCredentials"), window.StatusText.Text);
             Assert.True(window.PrimaryButton.IsEnabled);
-            // A value makes Dispatch await the whole test; a bare Task would return at its first await.
-            return true;
-        }, CancellationToken.None);
+        });
     }
+
+    /// <summary>
+    /// Runs a test on the window's thread to its end. The session is shared: StartNew can hand back
+    /// one whose Dispose fails. A Func&lt;Task&gt; would bind to Dispatch&lt;Task&gt;, which returns
+    /// at the test's first await, so the test's end is returned as a value.
+    /// </summary>
+    internal static Task OnWindowThread(Func<Task> test) => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LauncherWindowTests).Assembly)
+        .Dispatch(async () => { await test(); return true; }, CancellationToken.None);
 }
