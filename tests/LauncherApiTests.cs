@@ -70,7 +70,7 @@ public class LauncherApiTests
         Assert.True(session.UsingReserve);
         Assert.Equal(LauncherConnectionSession.ReserveGateway, session.ActiveSettings.GatewayBaseUrl);
         Assert.Equal(Enumerable.Repeat(LauncherConnectionSession.RetryInterval, 5), delays);
-        Assert.Equal([.. Enumerable.Repeat("gateway.example", 6), "203.0.113.10"], hosts);
+        Assert.Equal([.. Enumerable.Repeat("gateway.example", 6), new Uri(LauncherConnectionSession.ReserveGateway).Host], hosts);
     }
 
     [Theory]

@@ -10,7 +10,12 @@ namespace ZalviTec.Core;
 public sealed class LauncherConnectionSession
 {
     public const string PrimaryGateway = "https://gateway.example";
-    public const string ReserveGateway = "https://203.0.113.10";
+    /// <summary>
+    /// ZALVITEC_RESERVE_GATEWAY, when set, is the base URL that takes the place of this address and
+    /// of its releases under /api/releases, so runs reach a server on this machine; without it it
+    /// stands.
+    /// </summary>
+    public static readonly string ReserveGateway = Environment.GetEnvironmentVariable("ZALVITEC_RESERVE_GATEWAY") is { Length: > 0 } reserve ? reserve.TrimEnd('/') : "https://203.0.113.10";
     public const int AdditionalPrimaryAttempts = 5;
     public static readonly TimeSpan RetryInterval = TimeSpan.FromSeconds(3);
     public static readonly TimeSpan DefaultAttemptTimeout = TimeSpan.FromSeconds(8);
@@ -28,7 +33,7 @@ public sealed class LauncherConnectionSession
     public bool CanSelectChannel => _canFallback;
 
     internal static Uri GameRepository(LauncherSettings settings) => new((IsPublicProfile(settings)
-        ? "https://203.0.113.10/api/releases" : settings.ReleasesBaseUrl).TrimEnd('/') + "/");
+        ? ReserveGateway + "/api/releases" : settings.ReleasesBaseUrl).TrimEnd('/') + "/");
 
     public void SelectChannel(LauncherChannel channel)
     {
@@ -41,7 +46,7 @@ public sealed class LauncherConnectionSession
         LauncherSettings settings = Copy(InstallationSettings);
         if (channel == LauncherChannel.Reserve) {
             settings.GatewayBaseUrl = ReserveGateway;
-            settings.ReleasesBaseUrl = "https://203.0.113.10/api/releases";
+            settings.ReleasesBaseUrl = ReserveGateway + "/api/releases";
         }
         ActiveSettings = settings;
         UsingReserve = channel == LauncherChannel.Reserve;

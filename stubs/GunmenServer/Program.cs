@@ -11,9 +11,10 @@
 // Start options (all optional): --port 4100 --channel latest --data DIR --game-version 1|2
 //   --asset-mib 24 --rate KIB_PER_S --down --broken-delta --account NAME=PASSWORD (repeatable;
 //   default pilot=gunmen-pass and limited=gunmen-pass) --rate-limited NAME (default limited)
-//   --retry-after SECONDS (default 30) --launcher-source DIR --launcher-version 1.2.0
+//   --retry-after SECONDS (default 30) --launcher-source DIR (a build of the program; its version is offered)
 //   --offer-launcher --tamper-launcher --key PEM (default stubs/keys/manifest-private.pem)
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Security.Cryptography;
 using GunmenServer;
 
@@ -48,8 +49,9 @@ LauncherPackages? launcher = null;
 if (options.TryGetValue("launcher-source", out var launcherSource))
 {
     var key = Option("key", FindKey());
-    launcher = LauncherPackages.Create(Path.Combine(data, "launcher"), Option("launcher-version", "1.2.0"),
-        Path.GetFullPath(launcherSource), key);
+    // The version on offer is the one the folder's build carries, such as -p:Version=1.2.0.
+    var version = AssemblyName.GetAssemblyName(Path.Combine(launcherSource, "ZalviTec.AvaloniaMockup.dll")).Version!.ToString(3);
+    launcher = LauncherPackages.Create(Path.Combine(data, "launcher"), version, Path.GetFullPath(launcherSource), key);
 }
 
 var builder = WebApplication.CreateSlimBuilder();

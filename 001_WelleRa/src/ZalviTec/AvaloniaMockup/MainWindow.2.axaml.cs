@@ -389,7 +389,7 @@ public sealed partial class MainWindow : Window
 
         // For the "Message" key the first argument is raw text and is not localized.
         var status = _status == "Message" ? (string)_statusArgs[0]! : _localization.Text(_status, _statusArgs);
-        StatusText.Text = status.Replace(new Uri("https://203.0.113.10").Host, "backup relay", StringComparison.OrdinalIgnoreCase);
+        StatusText.Text = status.Replace(new Uri(LauncherConnectionSession.ReserveGateway).Host, "backup relay", StringComparison.OrdinalIgnoreCase);
         StatusText.Height = 72;
         StatusText.Foreground = new SolidColorBrush(_error ? Color.Parse("#972B20") : Color.Parse("#354B39"));
         ContourBadge.Background = new SolidColorBrush(Color.Parse(EffectiveReserve ? "#292046" : "#405742"));

@@ -393,6 +393,8 @@ public sealed partial class MainWindow : Window
                 restarting = await TrySharedLauncherUpdateAsync(ct);
                 ct.ThrowIfCancellationRequested();
                 updateChecked = true;
+                // A check that staged nothing gives the sign-in prompt back.
+                if (!restarting) { SetStatus("EnterCredentials"); UpdateProgress.Value = 0; }
             });
             // Auto-login runs only when the update check completed without cancellation and did
             // not begin a restart.
