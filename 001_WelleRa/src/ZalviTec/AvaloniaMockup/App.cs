@@ -1,16 +1,16 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Themes.Fluent;
+using Avalonia.Themes.Simple;
 
 namespace ZalviTec.AvaloniaMockup;
 
 /// <summary>
-/// The Fluent theme draws the controls the window does not template itself; the window gets the
+/// The Simple theme draws the controls the window does not template itself; the window gets the
 /// command-line arguments.
 /// </summary>
 public sealed class App : Application
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize() => Styles.Add(new SimpleTheme());
 
     public override void OnFrameworkInitializationCompleted()
     {

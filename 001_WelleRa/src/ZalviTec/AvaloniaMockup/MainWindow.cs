@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         // This targets the template's border while the box has focus and sets it to the same
         // colours as the unfocused state. Without it, the default focus colours would replace the
         // entry look when the box gains focus.
-        window.Styles.Add(new Style(x => x.OfType<TextBox>().Class("entry").Class(":focus").Template().OfType<Border>().Name("PART_BorderElement"))
+        window.Styles.Add(new Style(x => x.OfType<TextBox>().Class("entry").Class(":focus").Template().OfType<Border>().Name("border"))
         {
             Setters =
             {
