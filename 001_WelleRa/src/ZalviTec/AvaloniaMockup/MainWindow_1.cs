@@ -64,6 +64,7 @@ public sealed partial class MainWindow
         {
             Name = "PART_Popup",
             Placement = PlacementMode.Bottom,
+            IsLightDismissEnabled = true,
             Child = new Border
             {
                 Background = new ImmutableSolidColorBrush(4280564529u),
@@ -81,7 +82,7 @@ public sealed partial class MainWindow
         scope.Register("PART_Popup", popup);
         // Opening and closing follow IsDropDownOpen both ways, so clicks outside close the list
         // through the combo box state.
-        popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty), BindingPriority.Template);
+        popup.Bind(Popup.IsOpenProperty, new TemplateBinding(ComboBox.IsDropDownOpenProperty) { Mode = BindingMode.TwoWay }, BindingPriority.Template);
         // Keeps the dropdown at least as wide as the combo box it belongs to.
         popup.Bind(Layoutable.MinWidthProperty, new Binding("Bounds.Width")
         {
