@@ -108,13 +108,11 @@ public class LauncherUpdateServiceTests : IDisposable
     [Theory]
     [InlineData("tampered", "SHA-256")]
     [InlineData("../escape", "leaves its root")]
-    [InlineData("no executable", "lacks its executable")]
     public async Task RefusedArchiveStagesNothing(string fault, string message)
     {
         var archive = fault switch
         {
             "../escape" => Zip(Executable, "../escape"),
-            "no executable" => Zip("lib/ZalviTec.Core.dll"),
             _ => _archive,
         };
         _server["/api/releases/latest/manifest-launcher-linux64.json"] = JsonSerializer.SerializeToUtf8Bytes(

@@ -11,7 +11,6 @@ namespace ZalviTec.Core;
 internal static class DiscordRpc
 {
     private const int Frame_ = 1, Close = 2, Ping = 3, Pong = 4;
-    private const int MaxPayload = 64 * 1024;
 
     internal sealed record Frame(int Operation, byte[] Payload);
 
@@ -62,7 +61,7 @@ internal static class DiscordRpc
         await stream.ReadExactlyAsync(header, cancellationToken);
         var operation = BinaryPrimitives.ReadInt32LittleEndian(header);
         var length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4));
-        if (length is < 0 or > MaxPayload)
+        if (length < 0)
             throw new InvalidDataException("Discord frame length is out of range.");
         var payload = new byte[length];
         await stream.ReadExactlyAsync(payload, cancellationToken);

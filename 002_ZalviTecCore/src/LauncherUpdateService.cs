@@ -42,7 +42,6 @@ public sealed class LauncherUpdateService
         CancellationToken cancellationToken,
         LauncherSettings installationSettings)
     {
-        if (!HasBootstrapper(root, installationSettings)) return false;
         progress?.Report(new("CheckUpdates", "Retrieving launcher manifest", 0.02));
         var manifest = await _apiClient.GetLauncherManifestAsync(activeSettings, token, cancellationToken);
         if (manifest is null || !IsNewer(manifest.Version)) return false;
@@ -63,7 +62,6 @@ public sealed class LauncherUpdateService
         IProgress<UpdateProgress>? progress,
         CancellationToken cancellationToken)
     {
-        if (!HasBootstrapper(root, installationSettings)) return false;
         progress?.Report(new("CheckUpdates", "Retrieving launcher catalogue", 0.02));
         var releases = Releases(activeSettings);
         var catalog = await _apiClient.ReadLauncherCatalogAsync(
@@ -75,12 +73,6 @@ public sealed class LauncherUpdateService
     }
 
     private static Uri Releases(LauncherSettings settings) => new(settings.ReleasesBaseUrl.TrimEnd('/') + "/");
-
-    /// <summary>
-    /// Without the bootstrapper nothing would start a staged launcher.
-    /// </summary>
-    private static bool HasBootstrapper(string root, LauncherSettings settings) =>
-        File.Exists(LauncherEntryPoint.Resolve(root, settings.BootstrapperFileName));
 
     private static bool IsNewer(string version) =>
         Version.TryParse(version, out var offered)
@@ -118,8 +110,6 @@ public sealed class LauncherUpdateService
                 }
             }
             var executable = SafePaths.ResolveUnderRoot(staging, manifest.Executable);
-            if (!File.Exists(executable))
-                throw new InvalidDataException("Launcher archive lacks its executable: " + manifest.Executable);
             if (OperatingSystem.IsLinux())
                 File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);

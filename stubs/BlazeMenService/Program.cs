@@ -25,7 +25,6 @@ var app = builder.Build();
 
 var accounts = data.Description["accounts"]!.AsArray().Select(x => x!).ToArray();
 ConcurrentDictionary<string, (JsonNode Account, DateTimeOffset Expires)> access = new(), refresh = new();
-ConcurrentDictionary<ulong, string> playing = new();
 static string Token() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 object Session(JsonNode account, string? refreshToken = null, bool remember = false)
 {
@@ -58,15 +57,9 @@ api.MapPost("/play", (HttpRequest request) =>
 {
     if (Caller(request) is not { } account) return Results.Unauthorized();
     if (account["heroes"]!.AsArray().FirstOrDefault() is not { } hero) return Results.StatusCode(403);
-    var ticket = playing[(ulong)account["id"]!] = Token();
-    return Results.Ok(new { ticket, hero_id = (ulong)hero["id"]!, expires_utc = DateTimeOffset.UtcNow.AddHours(4), bootstrap_hero = (string?)hero["name"], finder_token = Token(), warroom_token = Token() });
+    return Results.Ok(new { ticket = Token(), hero_id = (ulong)hero["id"]!, expires_utc = DateTimeOffset.UtcNow.AddHours(4), bootstrap_hero = (string?)hero["name"], finder_token = Token(), warroom_token = Token() });
 });
-api.MapDelete("/play", (HttpRequest request) =>
-{
-    if (Caller(request) is not { } account) return Results.Unauthorized();
-    playing.TryRemove((ulong)account["id"]!, out _);
-    return Results.Ok(new { });
-});
+api.MapDelete("/play", (HttpRequest request) => Caller(request) is null ? Results.Unauthorized() : Results.Ok(new { }));
 api.MapGet("/manifest", (HttpRequest request) => Published(request, "/api/manifest", "application/json"));
 api.MapGet("/download/client-1126.zip", (HttpRequest request) => Published(request, "/api/download/client-1126.zip", "application/zip"));
 api.MapGet("/resources/{name}", (HttpRequest request, string name) => Published(request, "/api/resources/" + name, name.EndsWith(".zip") ? "application/zip" : "application/json"));

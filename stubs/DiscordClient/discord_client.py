@@ -2,15 +2,14 @@
 """Stands in for the Discord client (a host program that cannot be had here).
 
 Listens on the IPC socket that DiscordRpc looks for ($XDG_RUNTIME_DIR/discord-ipc-0, else
-$TMPDIR or /tmp; or the path given as the first argument). Frames are a little-endian opcode and
-length followed by JSON. It answers the handshake (opcode 0) with READY, each SET_ACTIVITY with
-its nonce, a ping with a pong, and prints one line for each activity it is asked to show or clear.
+$TMPDIR or /tmp). Frames are a little-endian opcode and length followed by JSON. It answers the
+handshake (opcode 0) with READY and each SET_ACTIVITY with its nonce, and prints one line for each
+activity it is asked to show or clear.
 """
 import json
 import os
 import socketserver
 import struct
-import sys
 
 
 def read_frame(stream):
@@ -22,7 +21,7 @@ def read_frame(stream):
 
 
 def write_frame(stream, opcode, payload):
-    data = payload if isinstance(payload, bytes) else json.dumps(payload).encode()
+    data = json.dumps(payload).encode()
     stream.write(struct.pack("<ii", opcode, len(data)) + data)
     stream.flush()
 
@@ -34,14 +33,10 @@ class Connection(socketserver.StreamRequestHandler):
             if opcode is None or opcode == 2:
                 print("connection closed", flush=True)
                 return
-            if opcode == 3:
-                write_frame(self.wfile, 4, payload)
-                continue
             message = json.loads(payload)
             if opcode == 0:
                 print(f"handshake client_id={message.get('client_id')}", flush=True)
-                write_frame(self.wfile, 1, {"cmd": "DISPATCH", "evt": "READY",
-                                            "data": {"v": 1, "user": {"username": "stand-in"}}})
+                write_frame(self.wfile, 1, {"cmd": "DISPATCH", "evt": "READY"})
             elif message.get("cmd") == "SET_ACTIVITY":
                 activity = message.get("args", {}).get("activity")
                 if activity is None:
@@ -51,14 +46,11 @@ class Connection(socketserver.StreamRequestHandler):
                           f" image {activity.get('assets', {}).get('large_image')}", flush=True)
                 write_frame(self.wfile, 1, {"cmd": "SET_ACTIVITY", "nonce": message.get("nonce"),
                                             "evt": None, "data": activity})
-            else:
-                write_frame(self.wfile, 1, {"cmd": message.get("cmd"), "nonce": message.get("nonce"),
-                                            "evt": "ERROR", "data": {"message": "unsupported command"}})
 
 
 def main():
     folder = os.environ.get("XDG_RUNTIME_DIR") or os.environ.get("TMPDIR") or "/tmp"
-    path = sys.argv[1] if len(sys.argv) > 1 else os.path.join(folder, "discord-ipc-0")
+    path = os.path.join(folder, "discord-ipc-0")
     if os.path.exists(path):
         os.remove(path)
     with socketserver.ThreadingUnixStreamServer(path, Connection) as server:
