@@ -10,7 +10,7 @@ namespace ZalviTec.Core;
 /// </summary>
 internal static class DiscordRpc
 {
-    private const int Frame_ = 1, Close = 2, Ping = 3, Pong = 4;
+    private const int Data = 1, Close = 2, Ping = 3, Pong = 4;
 
     internal sealed record Frame(int Operation, byte[] Payload);
 
@@ -81,7 +81,7 @@ internal static class DiscordRpc
             case Close:
                 throw new IOException("Discord closed the connection.");
             default:
-                return frame.Operation == Frame_;
+                return frame.Operation == Data;
         }
     }
 }

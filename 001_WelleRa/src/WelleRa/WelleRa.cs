@@ -17,8 +17,10 @@ internal sealed record GameSession(
 
 internal sealed class Api : IDisposable
 {
-    // WELLERA_SERVICE_HOST, when set, names the host that takes the place of both addresses below
-    // (https://{host}/service/), so runs reach a service on this machine; without it they stand.
+    /// <summary>
+    /// WELLERA_SERVICE_HOST, when set, names the host that takes the place of both addresses below
+    /// (https://{host}/service/), so runs reach a service on this machine; without it they stand.
+    /// </summary>
     private static readonly string? ServiceHost = Environment.GetEnvironmentVariable("WELLERA_SERVICE_HOST") is { Length: > 0 } host ? host : null;
     internal static readonly Uri Origin = new(ServiceHost is null ? "https://launcher.example/service/" : $"https://{ServiceHost}/service/"), Relay = new(ServiceHost is null ? "https://203.0.113.10/service/" : $"https://{ServiceHost}/service/");
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true };

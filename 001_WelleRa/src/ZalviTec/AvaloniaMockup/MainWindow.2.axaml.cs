@@ -58,8 +58,8 @@ public sealed partial class MainWindow : Window
         if (installComplete)
         {
             using var marker = JsonDocument.Parse(await File.ReadAllTextAsync(markerPath, ct));
-            // Only a marker whose "archiveCompleted" property (written by Installer) is the JSON
-            // value true counts; a missing property, false or any other type leads to a full install.
+            // Only a marker whose "archiveCompleted" property is the JSON value true counts; a
+            // missing property, false or any other type leads to a full install.
             installComplete = marker.RootElement.TryGetProperty("archiveCompleted", out var complete)
                               && complete.ValueKind == JsonValueKind.True;
         }
