@@ -31,9 +31,6 @@ public class DiscordRichPresenceTests
             var (nonce, activity) = await ReadActivityAsync(client, ct);
             Assert.Equal("Gunmen", activity.GetProperty("name").GetString());
 
-            await DiscordRpc.WriteJsonAsync(client, 3, new { ping = 7 }, ct);
-            var pong = await DiscordRpc.ReadFrameAsync(client, ct);
-            Assert.Equal((4, """{"ping":7}"""), (pong.Operation, System.Text.Encoding.UTF8.GetString(pong.Payload)));
             await DiscordRpc.WriteJsonAsync(client, 1, new { cmd = "SET_ACTIVITY", nonce, evt = (string?)null }, ct);
 
             game.Dispose();

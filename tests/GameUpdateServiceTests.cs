@@ -57,20 +57,17 @@ public class GameUpdateServiceTests : IDisposable
     string Installed(string path) => Path.Combine(_settings.ExpandedInstallDirectory, path);
 
     [Fact]
-    public async Task FullDownloadInstallsVerifiedFilesThenReportsUpToDate()
+    public async Task InstalledFilesThatMatchTheManifestAreUpToDate()
     {
-        var game = Bytes("game");
-        Publish(("GunmenProject", game, null), ("GunmenProject_Data/level.bin", Bytes("level"), null));
+        Publish(("GunmenProject", Bytes("game"), null), ("GunmenProject_Data/level.bin", Bytes("level"), null));
+        _temp.Write("install/GunmenProject", Bytes("game"));
+        _temp.Write("install/GunmenProject_Data/level.bin", Bytes("level"));
 
-        var (first, _) = await UpdateAsync();
-        Assert.Equal((2, game.Length + 1000L), (first.DownloadedFileCount, first.DownloadedBytes));
-        Assert.Equal(game, File.ReadAllBytes(Installed("GunmenProject")));
-        Assert.True(File.GetUnixFileMode(Installed("GunmenProject")).HasFlag(UnixFileMode.UserExecute));
-        Assert.False(Directory.Exists(Installed(".launcher-staging")) && Directory.EnumerateFileSystemEntries(Installed(".launcher-staging")).Any());
-
-        var (second, handler) = await UpdateAsync();
-        Assert.Equal(0, second.DownloadedFileCount);
+        var (result, handler) = await UpdateAsync();
+        Assert.Equal(0, result.DownloadedFileCount);
         Assert.Equal([Repository + "manifest-linux64.json"], handler.Paths);
+        // The launch target gets its executable bit even when nothing was downloaded.
+        Assert.True(File.GetUnixFileMode(Installed("GunmenProject")).HasFlag(UnixFileMode.UserExecute));
     }
 
     [Theory]

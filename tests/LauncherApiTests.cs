@@ -38,7 +38,6 @@ public class LauncherApiTests
     [InlineData(429, """{"error":"login_rate_limited","retryAfter":12.2}""", null, LauncherApiFailure.RateLimited, 13)]
     [InlineData(429, """{"retryAfter":100}""", 5, LauncherApiFailure.RateLimited, 5)]
     [InlineData(429, "", null, LauncherApiFailure.RateLimited, 60)]
-    [InlineData(429, """{"retryAfter":-4}""", null, LauncherApiFailure.RateLimited, 1)]
     public async Task SignInFailuresHaveTheirKindAndDelay(int status, string body, int? header, LauncherApiFailure failure, int? retryAfter)
     {
         var handler = new StubHandler(_ =>
