@@ -108,9 +108,10 @@ public sealed partial class MainWindow
         var row = new Border
         {
             Name = "Row",
-            Background = new ImmutableSolidColorBrush(16777215u),
             Child = contentPresenter,
         };
+        // At template priority, so the hover and selected styles can restyle it.
+        row.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(16777215u), BindingPriority.Template);
         scope.Register("Row", row);
         // Padding set on the templated control lands on the inner border.
         row.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
