@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -120,13 +119,12 @@ public sealed class GunmenWindowTests : IDisposable
     {
         var window = new MainWindow();
         window.LanguagePicker.SelectedItem = LauncherLanguageStore.Options.Single(option => option.Code == language);
-        void Set(string field, object value) => typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, value);
-        Set("_connection", new LauncherConnectionSession(new LauncherSettings
+        LauncherWindowTests.Set(window, "_connection", new LauncherConnectionSession(new LauncherSettings
         {
             GatewayBaseUrl = _gateway, ReleasesBaseUrl = _gateway + "/api/releases", Platform = "linux64", InstallDirectory = Installed(""),
         }));
-        Set("_accountStore", Accounts());
-        Set("_initialized", true);
+        LauncherWindowTests.Set(window, "_accountStore", Accounts());
+        LauncherWindowTests.Set(window, "_initialized", true);
         window.UsernameBox.Text = "ann";
         window.PasswordBox.Text = "secret";
         return window;
@@ -134,25 +132,13 @@ public sealed class GunmenWindowTests : IDisposable
 
     static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    static async Task Until(Func<Task<bool>> condition)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!await condition())
-        {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(8), "The window did not get there in time.");
-            await Task.Delay(20);
-        }
-    }
-
-    static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
-
     /// <summary>
     /// Clicks and waits until the operation the click started has ended.
     /// </summary>
     static async Task ClickAndWait(MainWindow window, Button button)
     {
         Click(button);
-        await Until(() => !window.CancelButton.IsVisible);
+        await LauncherWindowTests.Until(() => !window.CancelButton.IsVisible);
     }
 
     [Fact]
@@ -191,14 +177,14 @@ public sealed class GunmenWindowTests : IDisposable
         var window = Start("de");
         await ClickAndWait(window, window.PrimaryButton);
         await ClickAndWait(window, window.PrimaryButton);
-        await Until(() => File.Exists(Installed("arguments")));
+        await LauncherWindowTests.Until(() => File.Exists(Installed("arguments")));
         Assert.Equal([_token!, "-user", "ann", "-gateway", _gateway, "-language", "de"], File.ReadAllLines(Installed("arguments")));
         // Locked while the game runs.
         Assert.Equal("Gunmen is running.", window.StatusText.Text);
         Assert.False(window.PrimaryButton.IsEnabled || window.SignOutButton.IsEnabled || window.ProjectSelector.IsEnabled);
 
         File.WriteAllText(Installed("stop"), "");
-        await Until(() => window.PrimaryButton.IsEnabled);
+        await LauncherWindowTests.Until(() => window.PrimaryButton.IsEnabled);
         Assert.Equal(texts.Text("LaunchError", "Gunmen exited with code 3."), window.StatusText.Text);
     });
 
@@ -242,7 +228,7 @@ public sealed class GunmenWindowTests : IDisposable
         var next = Start();
         next.RememberBox.IsChecked = true;
         next.RememberBox.IsChecked = false;
-        await Until(async () => await SecretAsync() is null);
+        await LauncherWindowTests.Until(async () => await SecretAsync() is null);
         Assert.Null(await Accounts().Load());
     });
 }

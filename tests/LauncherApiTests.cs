@@ -64,12 +64,15 @@ public class LauncherApiTests
         });
         var delays = new List<TimeSpan>();
         var session = new LauncherConnectionSession(online, (delay, _) => { delays.Add(delay); return Task.CompletedTask; });
+        var api = new LauncherApiClient(new HttpClient(handler));
+        // The game's releases follow the channel: the main gateway's until the switch.
+        await Assert.ThrowsAsync<LauncherApiException>(() => api.GetGameManifestAsync(session.ActiveSettings, "t", default));
 
-        Assert.Equal("reserve", await session.LoginAsync(new LauncherApiClient(new HttpClient(handler)), "ann", "pw", default));
+        Assert.Equal("reserve", await session.LoginAsync(api, "ann", "pw", default));
         Assert.True(session.UsingReserve);
         Assert.Equal(LauncherConnectionSession.ReserveGateway, session.ActiveSettings.GatewayBaseUrl);
         Assert.Equal(Enumerable.Repeat(LauncherConnectionSession.RetryInterval, 5), delays);
-        Assert.Equal([.. Enumerable.Repeat("gateway.example", 6), new Uri(LauncherConnectionSession.ReserveGateway).Host], hosts);
+        Assert.Equal([.. Enumerable.Repeat("gateway.example", 7), new Uri(LauncherConnectionSession.ReserveGateway).Host], hosts);
     }
 
     [Theory]

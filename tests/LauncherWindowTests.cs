@@ -2,7 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Text.Json;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using ZalviTec.App.Localization;
 using ZalviTec.AvaloniaMockup;
 using ZalviTec.Core;
@@ -75,7 +78,7 @@ public sealed class LauncherWindowTests
         {
             var window = new MainWindow();
             // As the program's start leaves it, else the Login button stays disabled.
-            typeof(MainWindow).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
+            Set(window, "_initialized", true);
             var texts = new LauncherLocalization();
             async Task<string?> Fail(Exception error)
             {
@@ -98,6 +101,68 @@ public sealed class LauncherWindowTests
             Assert.True(window.PrimaryButton.IsEnabled);
         });
     }
+
+    [Fact]
+    public Task ARelativeRootIsRefusedWithAMessage() => OnWindowThread(async () =>
+    {
+        var window = new MainWindow(["--root", "relative"]);
+        window.Show();
+        try { await Until(() => window.StatusText.Text == new LauncherLocalization().Text("SettingsError", "Use an absolute launcher directory.")); }
+        finally { window.Close(); }
+    });
+
+    [Fact]
+    public Task LanguageListClosesWithItsPopup() => OnWindowThread(() =>
+    {
+        var window = new MainWindow(["--design-preview"]);
+        window.Show();
+        window.LanguagePicker.IsDropDownOpen = true;
+        var popup = window.LanguagePicker.GetVisualDescendants().OfType<Popup>().Single();
+        Assert.True(popup.IsOpen);
+        // As a click outside the list closes it.
+        popup.Close();
+        Assert.False(window.LanguagePicker.IsDropDownOpen);
+        window.Close();
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task KeySequenceDuringAnOperationCancelsItAndSwitchesToTheReserve() => OnWindowThread(async () =>
+    {
+        using var temp = new TempFolder();
+        var window = new MainWindow();
+        Set(window, "_connection", new LauncherConnectionSession(new LauncherSettings
+        {
+            GatewayBaseUrl = LauncherConnectionSession.PrimaryGateway, ReleasesBaseUrl = "https://gateway.example/api/releases",
+        }));
+        Set(window, "_channelStore", new LauncherChannelStore(temp.Path));
+        Set(window, "_initialized", true);
+        var texts = new LauncherLocalization();
+        var signIn = window.RunOperation(ct => Task.Delay(Timeout.Infinite, ct));
+        foreach (var key in new[] { Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right, Key.B, Key.A, Key.Enter })
+        {
+            window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
+            window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = key });
+        }
+        await signIn;
+        await Until(() => window.StatusText.Text == texts.Text("EnterCredentials"));
+        Assert.Equal(LauncherChannel.Reserve, await new LauncherChannelStore(temp.Path).LoadAsync(default));
+    });
+
+    internal static void Set(MainWindow window, string field, object value) =>
+        typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, value);
+
+    internal static async Task Until(Func<Task<bool>> condition)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!await condition())
+        {
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(8), "The window did not get there in time.");
+            await Task.Delay(20);
+        }
+    }
+
+    internal static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
 
     /// <summary>
     /// Runs a test on the window's thread to its end. The session is shared: StartNew can hand back

@@ -140,6 +140,7 @@ public sealed class LauncherApiClient
         // The error body gets its own 30-second limit so a stalled body cannot hold up the
         // failure.
         bodyTimeout.CancelAfter(TimeSpan.FromSeconds(30));
+        var callerToken = cancellationToken;
         cancellationToken = bodyTimeout.Token;
         string code = "unknown";
         bool hasError = false;
@@ -182,6 +183,7 @@ public sealed class LauncherApiClient
         catch (JsonException) { }
         catch (IOException) { }
         catch (HttpRequestException) { }
+        catch (OperationCanceledException) when (!callerToken.IsCancellationRequested) { }
         var status = response.StatusCode;
         // Unauthorized means bad credentials only during login; in any other phase it means the
         // session expired.

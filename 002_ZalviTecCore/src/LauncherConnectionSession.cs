@@ -32,8 +32,7 @@ public sealed class LauncherConnectionSession
     /// </summary>
     public bool CanSelectChannel => _canFallback;
 
-    internal static Uri GameRepository(LauncherSettings settings) => new((IsPublicProfile(settings)
-        ? ReserveGateway + "/api/releases" : settings.ReleasesBaseUrl).TrimEnd('/') + "/");
+    internal static Uri GameRepository(LauncherSettings settings) => new(settings.ReleasesBaseUrl.TrimEnd('/') + "/");
 
     public void SelectChannel(LauncherChannel channel)
     {

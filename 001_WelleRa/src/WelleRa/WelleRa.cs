@@ -152,7 +152,7 @@ internal sealed class Api : IDisposable
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or CryptographicException)
             { PersistenceWarning = "Signed in, but this folder cannot store your protected login. Keep the launcher open or move it to a writable folder."; }
         }
-        else { try { saved?.Clear(); } catch (IOException) { } }
+        else { try { saved?.Clear(); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { } }
         return result.Account;
     }
 
@@ -170,7 +170,7 @@ internal sealed class Api : IDisposable
             // A rejected refresh ends the session completely, including the saved login, so the
             // next start asks for a password.
             Token = null; refreshToken = null;
-            try { saved?.Clear(); } catch (IOException) { }
+            try { saved?.Clear(); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
             throw;
         }
     }
@@ -216,7 +216,7 @@ internal sealed class Api : IDisposable
             if (refreshToken is not null) await SendCore<JsonElement>(HttpMethod.Post, "/api/launcher/logout", new { refresh_token = refreshToken }, ct);
             else if (Token is not null) await SendCore<JsonElement>(HttpMethod.Post, "/api/logout", null, ct);
         }
-        finally { Token = null; refreshToken = null; saved?.Clear(); }
+        finally { Token = null; refreshToken = null; try { saved?.Clear(); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { } }
     }
 
     public void Dispose()
