@@ -137,7 +137,6 @@ public sealed class LauncherWindowTests
         }));
         Set(window, "_channelStore", new LauncherChannelStore(temp.Path));
         Set(window, "_initialized", true);
-        var texts = new LauncherLocalization();
         var signIn = window.RunOperation(ct => Task.Delay(Timeout.Infinite, ct));
         foreach (var key in new[] { Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right, Key.B, Key.A, Key.Enter })
         {
@@ -145,7 +144,7 @@ public sealed class LauncherWindowTests
             window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = key });
         }
         await signIn;
-        await Until(() => window.StatusText.Text == texts.Text("EnterCredentials"));
+        await Until(() => window.EndpointText.Text == "backup relay");
         Assert.Equal(LauncherChannel.Reserve, await new LauncherChannelStore(temp.Path).LoadAsync(default));
     });
 
