@@ -22,7 +22,7 @@ public class LauncherUpdateServiceTests : IDisposable
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(folder.FullName, "ZalviTec.slnx"))) folder = folder.Parent!;
         _key.ImportFromPem(File.ReadAllText(Path.Combine(folder.FullName, "stubs", "keys", "manifest-private.pem")));
-        _publicKey = File.ReadAllText(Path.Combine(folder.FullName, "001_WelleRa", "src", "WelleRa", "Keys", "manifest-public.pem"));
+        _publicKey = File.ReadAllText(Path.Combine(folder.FullName, "src", "WelleRa", "Keys", "manifest-public.pem"));
         _temp.Write(LauncherEntryPoint.FileName, [1]);
         _temp.Write(LauncherUpdateService.CurrentFileName, JsonSerializer.SerializeToUtf8Bytes(
             new CurrentLauncher { Version = "1.1.3", Executable = "versions/1.1.3/" + Executable }, LauncherSettingsStore.SerializerOptions));

@@ -1,7 +1,7 @@
 // Stand-in for the BlazeMen service: the "/service/api/" endpoints that WelleRa.Api, the Installer,
 // ResourceUpdates and the launcher window call, served over HTTPS on 127.0.0.1:443 (start.sh makes
 // the certificate and maps the host name). With --write-resources it writes the launcher library's
-// embedded resources (001_WelleRa/src/WelleRa) from the same description instead of serving.
+// embedded resources (src/WelleRa) from the same description instead of serving.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
@@ -15,7 +15,7 @@ using BlazeMenService;
 string Option(string name) => args.SkipWhile(x => x != name).Skip(1).FirstOrDefault() ?? throw new ArgumentException($"{name} is required.");
 static string Here([CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
 var data = new StandIn(Path.Combine(Here(), "description.json"), Path.Combine(Here(), "..", "keys", "manifest-private.pem"));
-if (args.Contains("--write-resources")) { data.WriteLibraryResources(Path.Combine(Here(), "..", "..", "001_WelleRa", "src", "WelleRa")); return; }
+if (args.Contains("--write-resources")) { data.WriteLibraryResources(Path.Combine(Here(), "..", "..", "src", "WelleRa")); return; }
 
 var builder = WebApplication.CreateBuilder();
 var certificate = X509Certificate2.CreateFromPemFile(Option("--cert"), Option("--cert-key"));
