@@ -111,7 +111,7 @@ public sealed partial class MainWindow
             Child = contentPresenter,
         };
         // At template priority, so the hover and selected styles can restyle it.
-        row.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(16777215u), BindingPriority.Template);
+        row.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent), BindingPriority.Template);
         scope.Register("Row", row);
         // Padding set on the templated control lands on the inner border.
         row.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);

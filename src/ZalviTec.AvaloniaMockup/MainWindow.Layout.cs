@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
         // A transparent window level and brush let the area outside the nine-slice background's
         // margins show through, so the frame looks like a shaped window.
         window.TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        window.Background = new ImmutableSolidColorBrush(16777215u);
+        window.Background = new ImmutableSolidColorBrush(Colors.Transparent);
         window.Foreground = new ImmutableSolidColorBrush(4280695344u);
         window.UseLayoutRounding = true;
         window.FontFamily = new FontFamily("Segoe UI");
@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
                 new Setter(InputElement.FocusableProperty, false),
                 new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_1, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.WindowButton, serviceProvider)
                 })
             }
         });
@@ -141,11 +141,11 @@ public sealed partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                 new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                 new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_2, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.ProjectButton, serviceProvider)
                 })
             }
         });
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
                 new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(4291601197u)),
                 new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_3, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.LaunchButton, serviceProvider)
                 })
             }
         });
@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
                 new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                 new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_4, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.RememberCheckBox, serviceProvider)
                 })
             }
         });
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
                 new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(4294966246u)),
                 new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_5, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.LanguageComboBox, serviceProvider)
                 })
             }
         });
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(12d, 8d, 12d, 8d)),
                 new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
                 {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_6, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.LanguageRow, serviceProvider)
                 })
             }
         });
@@ -319,7 +319,7 @@ public sealed partial class MainWindow : Window
         {
             Height = 166d,
             VerticalAlignment = VerticalAlignment.Top,
-            Background = new ImmutableSolidColorBrush(16777215u)
+            Background = new ImmutableSolidColorBrush(Colors.Transparent)
         };
         // Window dragging starts only from presses that reach the header grid itself or bubble up
         // to it.
@@ -534,7 +534,7 @@ public sealed partial class MainWindow : Window
         // The item template is built lazily by the deferred factory each time an item needs it.
         languagePicker.ItemTemplate = new DataTemplate
         {
-            Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&XamlClosure_1.Build_7, serviceProvider)
+            Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&TemplateBuilders.LanguageName, serviceProvider)
         };
         loginPanel.Children.Add(languagePicker);
 
@@ -895,7 +895,7 @@ public sealed partial class MainWindow : Window
     /// name they register goes into the name scope the factory hands them, which becomes the
     /// template's own scope.
     /// </summary>
-    private static class XamlClosure_1
+    private static class TemplateBuilders
     {
         private static readonly IBrush Cream = new ImmutableSolidColorBrush(4294965470u);
 
@@ -931,7 +931,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Window buttons: the rounded face takes the button's background.
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object WindowButton(IServiceProvider serviceProvider)
         {
             var face = new Border { CornerRadius = new CornerRadius(4d), Child = Presenter() };
             face.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
@@ -940,7 +940,7 @@ public sealed partial class MainWindow : Window
 
         // Project radio buttons: the checked styles recolour ProjectFace, so its own values keep
         // template priority.
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object ProjectButton(IServiceProvider serviceProvider)
         {
             var face = Named(serviceProvider, new Border
             {
@@ -948,13 +948,13 @@ public sealed partial class MainWindow : Window
                 CornerRadius = new CornerRadius(6d),
                 Child = Presenter()
             }, "ProjectFace");
-            face.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(16777215u), BindingPriority.Template);
+            face.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(Colors.Transparent), BindingPriority.Template);
             face.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
             return face;
         }
 
         // The launch button: a large caption on the button's background.
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object LaunchButton(IServiceProvider serviceProvider)
         {
             var caption = Presenter();
             caption.FontSize = 22d;
@@ -973,7 +973,7 @@ public sealed partial class MainWindow : Window
 
         // The remember check box: CheckFace holds the CheckMark, which only the checked style
         // shows.
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object RememberCheckBox(IServiceProvider serviceProvider)
         {
             var mark = Named(serviceProvider, new Path
             {
@@ -1002,19 +1002,19 @@ public sealed partial class MainWindow : Window
             return new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
-                Background = new ImmutableSolidColorBrush(16777215u),
+                Background = new ImmutableSolidColorBrush(Colors.Transparent),
                 Children = { face, caption }
             };
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object LanguageComboBox(IServiceProvider serviceProvider)
             => Adopt(ComboBoxTemplate.Build(null!), serviceProvider,
                 "PART_ContentPresenter", "PART_ItemsPresenter", "PART_Popup");
 
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object LanguageRow(IServiceProvider serviceProvider)
             => Adopt(RowTemplate.Build(null!), serviceProvider, "Row");
 
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object LanguageName(IServiceProvider serviceProvider)
             => NameLabelTemplate.Build(null)!;
     }
 }

@@ -266,11 +266,11 @@ public sealed partial class MainWindow : Window
             {
                 foreach (var key in new[] { Key.Up, Key.Up, Key.Down, Key.Down, Key.Left, Key.Right, Key.Left, Key.Right, Key.B, Key.A, Key.Enter })
                 {
-                    var event_ = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key };
-                    UsernameBox.RaiseEvent(event_);
+                    var keyDown = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key };
+                    UsernameBox.RaiseEvent(keyDown);
                     // If the sequence is not marked handled, the keys could type into the
                     // credentials or trigger a login, so the test fails.
-                    if (!event_.Handled)
+                    if (!keyDown.Handled)
                         throw new InvalidOperationException("k-code must not reach credentials or submit login.");
                     UsernameBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = key });
                 }
@@ -369,8 +369,8 @@ public sealed partial class MainWindow : Window
                 _connection.SelectChannel(_channel);
             }
             string language = await LauncherLanguageStore.LoadAsync(LauncherLanguageStore.PreferencesDirectory, CancellationToken.None);
-            // First throws if the stored code is not among the options, and the catch below does
-            // not handle that exception type.
+            // First throws if the stored code is not among the options; the catch below reports
+            // that as a settings error.
             LanguagePicker.SelectedItem = LauncherLanguageStore.Options.First(l => l.Code == language);
             _accountStore = new LinuxAccountStore(LauncherLanguageStore.PreferencesDirectory, _settings.GatewayBaseUrl);
             ToolTip.SetTip(RememberBox, _accountStore.Available

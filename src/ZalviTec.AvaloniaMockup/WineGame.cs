@@ -85,7 +85,7 @@ internal sealed class WineGame(string executable, string root)
         if (string.IsNullOrWhiteSpace(session.BootstrapHero))
             throw new InvalidOperationException("The server did not provide an account entry hero.");
         var start = StartInfo("BFHeroes.exe");
-        void live(string name, string? value)
+        void SetToken(string name, string? value)
         {
             // Only the ticket is required; a missing finder or war-room token is simply not
             // passed.
@@ -96,9 +96,9 @@ internal sealed class WineGame(string executable, string root)
                 throw new InvalidOperationException("Invalid BlazeMen session ticket.");
             start.Environment[name] = value;
         }
-        live("BLAZE_NATIVE_TICKET", session.Ticket);
-        live("BLAZE_FINDER_TOKEN", session.FinderToken);
-        live("BLAZE_WARROOM_TOKEN", session.WarRoomToken);
+        SetToken("BLAZE_NATIVE_TICKET", session.Ticket);
+        SetToken("BLAZE_FINDER_TOKEN", session.FinderToken);
+        SetToken("BLAZE_WARROOM_TOKEN", session.WarRoomToken);
         if (reserve) start.Environment["BLAZE_NATIVE_ROUTE"] = "reserve";
         WelleRa.Game.AddArguments(start, session.BootstrapHero, true, session.WarRoomToken is not null, language);
         return Process.Start(start) ?? throw new InvalidOperationException("Could not start BlazeMen in Wine.");
