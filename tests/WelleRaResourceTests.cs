@@ -54,10 +54,10 @@ public class WelleRaResourceTests
         var (updater, targets) = stage switch
         {
             // Made entries can never carry the real game's fixed digests.
-            "animations" => (new ResourceUpdates(api, allowAnimations: true), new[] { service.Target(AnimationArchivePolicy.Target, Entries((AnimationArchivePolicy.BeatChest, "made"), (AnimationArchivePolicy.Unicorn, "made"))) }),
+            "animations" => (new ResourceUpdates(api, allowAnimations: true), new[] { service.Target(AnimationArchivePolicy.Target, Entries((AnimationArchivePolicy.BeatChest, "made"), (AnimationArchivePolicy.Horse, "made"))) }),
             "moonwalk-audio" => (new ResourceUpdates(api, allowMoonwalkAudio: true), [service.Target(MoonwalkAudioPolicy.Target, MoonwalkAudioPolicy.Members.ToDictionary(x => x, x => BlazeService.Text("made")))]),
             "community" => (new ResourceUpdates(api, allowCommunityAssets: true), [service.Target(MoonwalkAudioPolicy.Target, Entries(("VO/English/made.wav", "made")))]),
-            "cosmetics" => (new ResourceUpdates(api, allowCosmetics: true, allowPanelTests: true), [service.Target(Items, Entries(("Weapons.xml", "<database/>")))]),
+            "cosmetics" => (new ResourceUpdates(api, allowCosmetics: true, allowWeaponCosmetics: true), [service.Target(Items, Entries(("Weapons.xml", "<database/>")))]),
             "template" => (new ResourceUpdates(api, allowCosmetics: true), [service.Target(Items, Entries(("Items.xml", "<database/>"), ("British/bri_m_body_made/bri_m_body_made.con", "rem made\n"))),
                 service.Target(ItemsClient, Entries((Texture, "made texture\n")))]),
             _ => (new ResourceUpdates(api, allowGameContent: true), [service.Target(Items, Entries(("Items.xml", "<database/>"))), service.Target(Level, Entries(("Init.con", "rem made\n")))]),

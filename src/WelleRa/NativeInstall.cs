@@ -97,17 +97,17 @@ internal static class NativeInstall
     {
         Installer.RequireOwnedRoot(root);
         var manifest = Load();
-        var oldParent = baseManifest.Files.Single(x => x.Path == LegacyGameName);
+        var oldBaseline = baseManifest.Files.Single(x => x.Path == LegacyGameName);
         var easyWeb = baseManifest.Files.Single(x => x.Path == EasyWebName);
         // The game hash comparison is ordinal and case-sensitive, while the EasyWeb comparison
         // ignores case.
-        if (oldParent.Sha256 != manifest.BaseGameSha256 || !easyWeb.Sha256.Equals(manifest.BaseEasyWebSha256, StringComparison.OrdinalIgnoreCase))
+        if (oldBaseline.Sha256 != manifest.BaseGameSha256 || !easyWeb.Sha256.Equals(manifest.BaseEasyWebSha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("This client baseline does not support the native connection update.");
         var oldPath = Installer.SafePath(root, LegacyGameName);
         Installer.NoReparse(oldPath);
         var oldSpecs = manifest.PreviousFiles
             .Where(x => x.Path == LegacyGameName)
-            .Append(oldParent)
+            .Append(oldBaseline)
             .ToArray();
         var oldPresent = File.Exists(oldPath);
         var oldRecognized = false;
@@ -141,7 +141,7 @@ internal static class NativeInstall
                     continue;
                 var matched = false;
                 foreach (var candidate in manifest.PreviousFiles.Where(x => x.Path == spec.Path)) matched |= await Matches(path, candidate, ct);
-                if (!matched && spec.Path == GameName) matched |= await Matches(path, oldParent, ct);
+                if (!matched && spec.Path == GameName) matched |= await Matches(path, oldBaseline, ct);
                 if (!matched && spec.Path == EasyWebName) matched |= await Matches(path, easyWeb, ct);
                 if (!matched) throw new InvalidOperationException("A native client file has changed. Close the game and click Download / repair client.");
             }

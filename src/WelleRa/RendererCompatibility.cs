@@ -61,8 +61,8 @@ internal static class ResourceArchivePatch
         using var original = File.OpenRead(source);
         using var patched = new FileStream(destination, FileMode.Open,
             FileAccess.ReadWrite, FileShare.None);
-        var before = Directory(original);
-        var after = Directory(patched);
+        var before = CentralDirectory(original);
+        var after = CentralDirectory(patched);
         var addedNames = added.ToHashSet(StringComparer.Ordinal);
         long firstDeleted = long.MaxValue;
         // When the directory starts at the same offset, entries before the first deleted or
@@ -92,7 +92,7 @@ internal static class ResourceArchivePatch
     /// to the end of the file. Single-disk archives only, at most 40,000 entries, and the directory
     /// must end right where the record begins.
     /// </summary>
-    private static (long Start, long CentralEnd, int Count) Directory(FileStream file)
+    private static (long Start, long CentralEnd, int Count) CentralDirectory(FileStream file)
     {
         // The record is 22 bytes plus a comment of up to 65,535 bytes, so only that tail is read.
         var tail = new byte[(int)Math.Min(file.Length, 22 + ushort.MaxValue)];
@@ -215,16 +215,15 @@ internal static class RendererCompatibility
             StringComparison.OrdinalIgnoreCase)));
         var data = await File.ReadAllBytesAsync(target, ct);
         var digest = Digest(data);
-        var (source, destination) = (Stock, Fixed);
         // Already fixed means nothing to do, so applying twice changes nothing.
-        if (digest == destination) return;
+        if (digest == Fixed) return;
         // Both the whole-file hash and each stock byte are checked before any edit is made.
-        if (digest != source || Edits.Any(e => data[e.Offset] != e.StockByte))
+        if (digest != Stock || Edits.Any(e => data[e.Offset] != e.StockByte))
         {
             throw new InvalidOperationException("Unexpected BlazeMen renderer bytes; no change made.");
         }
         foreach (var edit in Edits) data[edit.Offset] = edit.FixedByte;
-        if (Digest(data) != destination)
+        if (Digest(data) != Fixed)
         {
             throw new InvalidOperationException("BlazeMen renderer output hash mismatch.");
         }
@@ -237,8 +236,8 @@ internal static class RendererCompatibility
                 FileShare.None)) await stream.WriteAsync(data, ct);
             // Rereads both files so that a change to the target during staging stops the
             // replacement.
-            if (Digest(await File.ReadAllBytesAsync(staged, ct)) != destination
-                || Digest(await File.ReadAllBytesAsync(target, ct)) != source)
+            if (Digest(await File.ReadAllBytesAsync(staged, ct)) != Fixed
+                || Digest(await File.ReadAllBytesAsync(target, ct)) != Stock)
             {
                 throw new InvalidOperationException("The BlazeMen renderer changed during staging.");
             }

@@ -11,7 +11,7 @@ namespace WelleRa;
 /// the resource manifest names, under its own policy.
 /// </summary>
 sealed class ResourceUpdates(Api api, bool allowWeaponMods = false, bool allowGameContent = false, bool allowCosmetics = false,
-    bool allowPanelTests = false, bool allowAnimations = false, bool allowMoonwalkAudio = false, bool allowCommunityAssets = false)
+    bool allowWeaponCosmetics = false, bool allowAnimations = false, bool allowMoonwalkAudio = false, bool allowCommunityAssets = false)
 {
     internal const string Journal = ".blaze-cache/resource-journal.json", Next = ".blaze-resource-next-", Previous = ".blaze-resource-prev-";
     const string WeaponMods = "mods/bfheroes/Objects/Weapons_";
@@ -121,7 +121,7 @@ sealed class ResourceUpdates(Api api, bool allowWeaponMods = false, bool allowGa
                         var bytes = new byte[e.Bytes];
                         await using (var input = entry.Open()) await input.ReadExactlyAsync(bytes, ct);
                         if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(e.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("The resource archive does not match its signed list.");
-                        if (allowCosmetics) CosmeticArchivePolicy.ValidateData(t.Path, e.Path, bytes, allowPanelTests);
+                        if (allowCosmetics) CosmeticArchivePolicy.ValidateData(t.Path, e.Path, bytes, allowWeaponCosmetics);
                         entries[e.Path] = bytes;
                     }
                 }
@@ -170,7 +170,7 @@ sealed class ResourceUpdates(Api api, bool allowWeaponMods = false, bool allowGa
         var approved = allowAnimations ? AnimationArchivePolicy.IsComplete(targets) && targets.All(t => t.Entries.All(AnimationArchivePolicy.IsEntry))
             : allowMoonwalkAudio ? MoonwalkAudioPolicy.IsComplete(targets) && targets.All(t => t.Entries.All(MoonwalkAudioPolicy.IsEntry))
             : allowCommunityAssets ? CommunityArchivePolicy.IsComplete(targets)
-            : !allowCosmetics || (targets.All(t => CosmeticArchivePolicy.IsTarget(t.Path) && t.Entries.All(e => CosmeticArchivePolicy.IsEntry(t.Path, e, allowPanelTests)))
+            : !allowCosmetics || (targets.All(t => CosmeticArchivePolicy.IsTarget(t.Path) && t.Entries.All(e => CosmeticArchivePolicy.IsEntry(t.Path, e, allowWeaponCosmetics)))
                 && CosmeticArchivePolicy.HasDependencies(targets));
         if (!approved) throw new InvalidOperationException("The signed resource update is not approved for this launcher. No resources were changed.");
     }

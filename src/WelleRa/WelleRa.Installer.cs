@@ -202,7 +202,7 @@ sealed class Installer(Api api)
         // be kept.
         var staged = await new ResourceUpdates(api, allowWeaponMods: true).Apply(root, resources.Manifest, progress, ct, superseded: superseded);
         staged = await new ResourceUpdates(api, allowGameContent: true).Apply(root, staged.Manifest, progress, ct, resources.GameContentManifest);
-        staged = await new ResourceUpdates(api, allowCosmetics: true, allowPanelTests: resources.WeaponCosmeticsManifest is not null).Apply(root, staged.Manifest, progress, ct, resources.EffectiveCosmeticsManifest, superseded: superseded);
+        staged = await new ResourceUpdates(api, allowCosmetics: true, allowWeaponCosmetics: resources.WeaponCosmeticsManifest is not null).Apply(root, staged.Manifest, progress, ct, resources.EffectiveCosmeticsManifest, superseded: superseded);
         staged = await new ResourceUpdates(api, allowAnimations: true).Apply(root, staged.Manifest, progress, ct, resources.EffectiveAnimationManifest);
         staged = await new ResourceUpdates(api, allowMoonwalkAudio: true).Apply(root, staged.Manifest, progress, ct, resources.MoonwalkAudioManifest, superseded: superseded);
         // Community assets are applied last, and only when a community manifest exists; otherwise
