@@ -177,7 +177,7 @@ public sealed class DiscordRichPresence : IDisposable
             {
                 // Opcode 1 with evt READY is the only reply accepted; anything else ends this
                 // connection and leads to a retry.
-                if (ready.Operation != 1 ||
+                if (ready.Operation != DiscordRpc.Data ||
                     !HasString(document.RootElement, "evt", "READY"))
                 {
                     throw new InvalidDataException(
@@ -288,7 +288,7 @@ public sealed class DiscordRichPresence : IDisposable
         send.CancelAfter(ResponseTimeout);
         await DiscordRpc.WriteJsonAsync(
                 stream,
-                1,
+                DiscordRpc.Data,
                 new
                 {
                     cmd = "SET_ACTIVITY",

@@ -10,7 +10,7 @@ namespace ZalviTec.Core;
 /// </summary>
 internal static class DiscordRpc
 {
-    private const int Data = 1, Close = 2, Ping = 3, Pong = 4;
+    internal const int Data = 1, Close = 2, Ping = 3, Pong = 4;
 
     internal sealed record Frame(int Operation, byte[] Payload);
 

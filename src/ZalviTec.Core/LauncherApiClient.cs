@@ -212,10 +212,9 @@ public sealed class LauncherApiClient
         // Only rate limits carry a delay: 60 seconds by default, rounded up, then clamped to
         // 1–86400. A header of 0.2 s gives 1, and a past date gives 1.
         int? computedRetryAfter = failure == LauncherApiFailure.RateLimited
-            ? (int)Math.Clamp(Math.Ceiling(delaySource ?? 60), 1, 86_400)
+            ? (int)Math.Clamp(Math.Ceiling(delaySource ?? 60), 1, TimeSpan.SecondsPerDay)
             : null;
-        var structuredError = hasError;
-        throw new LauncherApiException(failure, status, phase, code, computedRetryAfter, structuredError);
+        throw new LauncherApiException(failure, status, phase, code, computedRetryAfter, hasError);
     }
 
     private static async Task<T> DeserializeAsync<T>(HttpResponseMessage response, string phase, CancellationToken cancellationToken)
