@@ -14,7 +14,7 @@ using Xunit;
 namespace ZalviTec.Tests;
 
 /// <summary>
-/// The Gunmen jobs through a headless window, clicked as a user would, with its sign-in and
+/// Gunmen sign-in, install and play through a headless window, clicked as a user would, with its sign-in and
 /// downloads going to a release server this test runs on 127.0.0.1.
 /// </summary>
 [Collection(nameof(MainWindow))]

@@ -1,6 +1,6 @@
 namespace WelleRa;
 
-/// <summary>Exact set of upstream root changes the launcher may perform.</summary>
+/// <summary>The emote and soldier-layout entries of the server soldiers archive that an animation update may change.</summary>
 static class AnimationArchivePolicy {
     internal const string Target = "mods/bfheroes/Objects/Soldiers_server.zip";
     internal const string BeatChest = "british_male_soldier/Animations/Common/emote_BeatChest.baf";

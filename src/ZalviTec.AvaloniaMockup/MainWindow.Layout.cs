@@ -464,23 +464,23 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(0d, 0d, 14d, 0d)
         }, "AccessHeading"));
 
-        var contourBadge = Named(new Border
+        var channelBadge = Named(new Border
         {
             Background = new ImmutableSolidColorBrush(4282406722u),
             CornerRadius = new CornerRadius(3d, 3d, 3d, 3d),
             Padding = new Thickness(8d, 4d, 8d, 4d),
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center
-        }, "ContourBadge");
-        Grid.SetColumn(contourBadge, 1);
-        contourBadge.Child = Named(new TextBlock
+        }, "ChannelBadge");
+        Grid.SetColumn(channelBadge, 1);
+        channelBadge.Child = Named(new TextBlock
         {
             Text = "ONLINE TEST",
             FontSize = 10d,
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(4293978575u)
-        }, "ContourText");
-        headingRow.Children.Add(contourBadge);
+        }, "ChannelText");
+        headingRow.Children.Add(channelBadge);
 
         // Top 320 leaves the heading row (276 + 37 = 313) plus a 7 gap above the form.
         var loginPanel = new StackPanel

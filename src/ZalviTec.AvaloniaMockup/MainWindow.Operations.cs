@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Window
         LanguageLabel.Text = T("Language");
         RememberBox.Content = T("RememberMe");
         CancelButton.Content = T("Cancel");
-        ContourText.Text = "ONLINE";
+        ChannelText.Text = "ONLINE";
         VersionText.Text = _localization.Text("LauncherVersion", LauncherUpdateService.CurrentVersion);
 
         // For the "Message" key the first argument is raw text and is not localized.
@@ -392,7 +392,7 @@ public sealed partial class MainWindow : Window
         StatusText.Text = status.Replace(new Uri(LauncherConnectionSession.ReserveGateway).Host, "backup relay", StringComparison.OrdinalIgnoreCase);
         StatusText.Height = 72;
         StatusText.Foreground = new SolidColorBrush(_error ? Color.Parse("#972B20") : Color.Parse("#354B39"));
-        ContourBadge.Background = new SolidColorBrush(Color.Parse(EffectiveReserve ? "#292046" : "#405742"));
+        ChannelBadge.Background = new SolidColorBrush(Color.Parse(EffectiveReserve ? "#292046" : "#405742"));
         EndpointText.Text = EffectiveReserve ? "backup relay" : (_blazeSelected ? WelleRa.Api.Origin.Host : "game-server.example");
     }
 

@@ -134,8 +134,8 @@ public sealed partial class MainWindow : Window
     internal Button SettingsButton, RepairButton, SignOutButton, PrimaryButton, CancelButton, SettingsCloseButton;
     internal RadioButton GunmenProject, BlazeMenProject;
     internal BitmapLabel AccessHeading, UsernameLabel, PasswordLabel, LanguageLabel;
-    internal Border ContourBadge;
-    internal TextBlock ContourText, StatusText, TransferText, VersionText, EndpointText, GunmenInstallPath, BlazeMenInstallPath;
+    internal Border ChannelBadge;
+    internal TextBlock ChannelText, StatusText, TransferText, VersionText, EndpointText, GunmenInstallPath, BlazeMenInstallPath;
     internal TextBox UsernameBox, PasswordBox;
     internal ComboBox LanguagePicker;
     internal CheckBox RememberBox;
@@ -167,8 +167,8 @@ public sealed partial class MainWindow : Window
         UsernameLabel = Find<BitmapLabel>(nameof(UsernameLabel));
         PasswordLabel = Find<BitmapLabel>(nameof(PasswordLabel));
         LanguageLabel = Find<BitmapLabel>(nameof(LanguageLabel));
-        ContourBadge = Find<Border>(nameof(ContourBadge));
-        ContourText = Find<TextBlock>(nameof(ContourText));
+        ChannelBadge = Find<Border>(nameof(ChannelBadge));
+        ChannelText = Find<TextBlock>(nameof(ChannelText));
         StatusText = Find<TextBlock>(nameof(StatusText));
         TransferText = Find<TextBlock>(nameof(TransferText));
         VersionText = Find<TextBlock>(nameof(VersionText));

@@ -117,7 +117,7 @@ sealed class StandIn
         File.WriteAllBytes(Path.Combine(library, "Menu", "chooser.zip"), Zip([]));
         var community = Description["resources"]!["manifests"]!["community_manifest"]!["targets"]!.AsArray();
         File.WriteAllText(Path.Combine(library, "CommunityPolicy.json"), new JsonObject(community.Select(x => KeyValuePair.Create(
-            (string)x!["path"]!, (JsonNode?)JsonSerializer.SerializeToNode(Files(x["entries"]!).Select(e => Describe(e.Key, e.Value)), Json)))).ToJsonString(new(Json) { WriteIndented = true }) + "\n");
+            (string)x!["path"]!, JsonSerializer.SerializeToNode(Files(x["entries"]!).Select(e => Describe(e.Key, e.Value)), Json)))).ToJsonString(new(Json) { WriteIndented = true }) + "\n");
     }
 
     /// <summary>A string is a file's text; an object is a zip archive of its members, in order.</summary>
