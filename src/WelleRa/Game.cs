@@ -21,11 +21,11 @@ internal static class Game
                 try
                 {
                     var executable = Path.Combine(root, "BFHeroes.exe");
-                    var inspects = File.ReadLines($"/proc/{process.Id}/maps")
+                    var runsFromRoot = File.ReadLines($"/proc/{process.Id}/maps")
                         .Any(line => line.EndsWith(" " + executable, StringComparison.Ordinal));
                     // A mapped file line ends with the space-separated path, so the suffix check
                     // matches this root's executable only.
-                    if (inspects) throw new InvalidOperationException("Close BlazeMen before updating or launching it again.");
+                    if (runsFromRoot) throw new InvalidOperationException("Close BlazeMen before updating or launching it again.");
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
             }

@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
 
     async void ProjectChanged(object? sender, RoutedEventArgs e)
     {
-        // StatusText is null while the XAML is still loading; an unchecked radio button also
+        // StatusText is null while the window is still being built; an unchecked radio button also
         // raises this event and is ignored.
         if (StatusText is null || sender is not RadioButton { IsChecked: true } || _busy || _switching) return;
         _blazeSelected = sender == BlazeMenProject;
