@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 
 namespace WelleRa;
 
