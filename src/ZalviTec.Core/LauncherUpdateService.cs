@@ -45,7 +45,7 @@ public sealed class LauncherUpdateService
         progress?.Report(new("CheckUpdates", "Retrieving launcher manifest", 0.02));
         var manifest = await _apiClient.GetLauncherManifestAsync(activeSettings, token, cancellationToken);
         if (manifest is null || !IsNewer(manifest.Version)) return false;
-        var archive = SafePaths.CombineManifestPath(Releases(activeSettings), activeSettings.Channel, manifest.Archive);
+        var archive = SafePaths.CombineManifestPath(LauncherConnectionSession.GameRepository(activeSettings), activeSettings.Channel, manifest.Archive);
         await StageAsync(manifest, archive, token, root, progress, cancellationToken);
         return true;
     }
@@ -63,7 +63,7 @@ public sealed class LauncherUpdateService
         CancellationToken cancellationToken)
     {
         progress?.Report(new("CheckUpdates", "Retrieving launcher catalogue", 0.02));
-        var releases = Releases(activeSettings);
+        var releases = LauncherConnectionSession.GameRepository(activeSettings);
         var catalog = await _apiClient.ReadLauncherCatalogAsync(
             SafePaths.Combine(releases, activeSettings.Channel, CatalogFileName), cancellationToken);
         var manifest = SignedLauncherCatalog.Verify(catalog, publicKeyPem, installationSettings.Platform);
@@ -71,8 +71,6 @@ public sealed class LauncherUpdateService
         await StageAsync(manifest, SafePaths.Combine(releases, manifest.Archive.Split('/')), null, root, progress, cancellationToken);
         return true;
     }
-
-    private static Uri Releases(LauncherSettings settings) => new(settings.ReleasesBaseUrl.TrimEnd('/') + "/");
 
     private static bool IsNewer(string version) =>
         Version.TryParse(version, out var offered)
